@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+
+namespace Renmeza.Torridon.Terminal
+{
+    public enum ReaderType
+    {
+        TerminalAscii
+    }
+
+    public enum ReaderParseMode
+    {
+        Default,
+        StripTerminalAddress
+    }
+
+    public enum ReaderStatus
+    {
+        Waiting,
+        Sent,
+        Receiving,
+        Complete,
+        Closed
+    }
+
+    /// <summary>
+    /// One command and its whole reply, read in one blocking call
+    /// </summary>
+    public class SynchronousResponseReader
+    {
+        public SynchronousResponseReader(string Command, ReaderType ReadType, ReaderParseMode ParseMode)
+        {
+            this.Command = Command;
+            this.ReadType = ReadType;
+            this.ParseMode = ParseMode;
+        }
+
+        public string Command { get; private set; }
+
+        public ReaderType ReadType { get; private set; }
+
+        public ReaderParseMode ParseMode { get; private set; }
+
+        public bool CommandSent { get; set; }
+
+        public bool ResponseRecieved { get; set; }
+
+        public string Error { get; set; }
+
+        public List<string> TerminalResponse { get; set; }
+
+        public ReaderStatus Status
+        {
+            get
+            {
+                if (ResponseRecieved || Error != null)
+                {
+                    return ReaderStatus.Complete;
+                }
+
+                return CommandSent ? ReaderStatus.Sent : ReaderStatus.Waiting;
+            }
+        }
+
+        /// <summary>
+        /// The command was sent and answered, with no error
+        /// </summary>
+        public bool Success
+        {
+            get { return CommandSent && ResponseRecieved && Error == null; }
+        }
+    }
+
+    /// <summary>
+    /// One command whose reply lines are queued by the transport's reader thread as they arrive
+    /// </summary>
+    public class AsyncResponseReader
+    {
+        public AsyncResponseReader(string Command, ReaderType ReadType, ReaderParseMode ParseMode)
+        {
+            this.Command = Command;
+            this.ReadType = ReadType;
+            this.ParseMode = ParseMode;
+            TerminalQueue = new ConcurrentQueue<string>();
+        }
+
+        public string Command { get; private set; }
+
+        public ReaderType ReadType { get; private set; }
+
+        public ReaderParseMode ParseMode { get; private set; }
+
+        public volatile bool CommandSent;
+
+        public volatile bool ResponseStarted;
+
+        public volatile bool ResponseComplete;
+
+        public volatile string Error;
+
+        public ConcurrentQueue<string> TerminalQueue { get; private set; }
+
+        /// <summary>
+        /// Complete once the transport has finished, Closed once the caller has also taken every
+        /// queued line
+        /// </summary>
+        public ReaderStatus GetAsyncReaderStatus()
+        {
+            if (ResponseComplete)
+            {
+                return TerminalQueue.IsEmpty ? ReaderStatus.Closed : ReaderStatus.Complete;
+            }
+
+            if (ResponseStarted)
+            {
+                return ReaderStatus.Receiving;
+            }
+
+            return CommandSent ? ReaderStatus.Sent : ReaderStatus.Waiting;
+        }
+    }
+}

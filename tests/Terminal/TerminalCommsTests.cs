@@ -1,0 +1,162 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Renmeza.Torridon.Terminal;
+using Xunit;
+
+namespace Renmeza.Torridon.Tests
+{
+    public class TerminalCommsTests : IDisposable
+    {
+        private const string Modules = "[6001,6002]\nSERIAL: 10001\nNAME: Power Module\nPART: 2001-001\nMODE: RUN\n" +
+            "[6003]\nSERIAL: 30001\nNAME: Array Controller\nCONTROLLER: YES\n[6003/2.1]\nSERIAL: 20001\nNAME: Sub Module\n";
+        private readonly StandIns mStandIns = new StandIns();
+
+        public TerminalCommsTests()
+        {
+            mStandIns.StartModules(Modules, 6001);
+            mStandIns.StartSerialLine("/dev/ttyUSB90", 6001);
+        }
+
+        public void Dispose()
+        {
+            mStandIns.Dispose();
+        }
+
+        private static List<string> ReadAll(AsyncResponseReader Reader)
+        {
+            List<string> Lines = new List<string>();
+            string Line;
+            for (int Waits = 0; Reader.GetAsyncReaderStatus() != ReaderStatus.Closed && Waits < 100; Waits++)
+            {
+                while (Reader.TerminalQueue.TryDequeue(out Line))
+                {
+                    Lines.Add(Line);
+                }
+                Thread.Sleep(50);
+            }
+            return Lines;
+        }
+
+        /// <summary>
+        /// A peer that echoes each line and answers it with Reply (nothing when null)
+        /// </summary>
+        private static int StartPeer(string Reply)
+        {
+            TcpListener Listener = new TcpListener(IPAddress.Loopback, 0);
+            Listener.Start();
+            new Thread(() =>
+            {
+                using (TcpClient Client = Listener.AcceptTcpClient())
+                {
+                    StreamReader In = new StreamReader(Client.GetStream());
+                    StreamWriter Out = new StreamWriter(Client.GetStream()) { AutoFlush = true };
+                    string Line;
+                    while ((Line = In.ReadLine()) != null)
+                    {
+                        Out.Write(Line + "\r\n" + (Reply ?? ""));
+                    }
+                }
+                Listener.Stop();
+            }) { IsBackground = true }.Start();
+            return ((IPEndPoint)Listener.LocalEndpoint).Port;
+        }
+
+        [Fact]
+        public void SerialLinkOpensChecksRunsAndCloses()
+        {
+            UsartComms Comms = new UsartComms("/dev/ttyUSB90", false, 2000);
+
+            Assert.True(Comms.OpenPort());
+            Assert.True(Comms.IsPortOpen);
+            Assert.True(Comms.CheckComms());
+            SynchronousResponseReader Reply = Comms.RunCommand("ident?");
+            Assert.True(Reply.Success);
+            Assert.Equal(new[] { "SERIAL: 10001", "NAME: Power Module", "PART: 2001-001", "MODE: RUN" }, Reply.TerminalResponse);
+            Comms.Close();
+            Assert.False(Comms.IsPortOpen);
+        }
+
+        [Fact]
+        public void SerialTerminalCommandStreamsAndRefusesASecond()
+        {
+            UsartComms Comms = new UsartComms("/dev/ttyUSB90", false, 2000);
+            Assert.True(Comms.OpenPort());
+
+            AsyncResponseReader Reader = Comms.BeginTerminalCommand("ident?", ReaderType.TerminalAscii, ReaderParseMode.Default);
+            Assert.Throws<Exception>(() => Comms.BeginTerminalCommand("hello?", ReaderType.TerminalAscii, ReaderParseMode.Default));
+            Assert.Equal(new[] { "SERIAL: 10001", "NAME: Power Module", "PART: 2001-001", "MODE: RUN" }, ReadAll(Reader));
+            Assert.Null(Reader.Error);
+            Assert.Equal(new[] { "Hello from Power Module" }, ReadAll(Comms.BeginTerminalCommand("hello?", ReaderType.TerminalAscii, ReaderParseMode.Default)));
+            Comms.Close();
+        }
+
+        [Fact]
+        public void SerialModuleSwitchesToBootMode()
+        {
+            UsartComms Comms = new UsartComms("/dev/ttyUSB90", false, 2000);
+            Assert.True(Comms.OpenPort());
+
+            Assert.True(Comms.SetToBootloaderMode());
+            Assert.Contains("MODE: BOOT", Comms.RunCommand("ident?").TerminalResponse);
+            Comms.Close();
+        }
+
+        [Fact]
+        public void TelnetLinkRunsCommandsButNoBootMode()
+        {
+            TelnetComms Comms = new TelnetComms("127.0.0.1", 6002, 2000);
+
+            Assert.True(Comms.OpenPort());
+            Assert.True(Comms.CheckComms());
+            Assert.Equal(4, Comms.RunCommand("ident?").TerminalResponse.Count);
+            Assert.False(Comms.SetToBootloaderMode());
+            Comms.Close();
+            Assert.False(Comms.IsPortOpen);
+        }
+
+        [Fact]
+        public void SilentPeerTimesOutAndFailsCheck()
+        {
+            TelnetComms Comms = new TelnetComms("127.0.0.1", StartPeer(null), 500);
+            Assert.True(Comms.OpenPort());
+
+            SynchronousResponseReader Reply = Comms.RunCommand("ident?");
+            Assert.Equal("TIMEOUT", Reply.Error);
+            Assert.False(Reply.Success);
+            Assert.False(Comms.CheckComms());
+            Comms.Close();
+        }
+
+        [Fact]
+        public void StripTerminalAddressEndsPortSession()
+        {
+            TelnetComms Comms = new TelnetComms("127.0.0.1", 6003, 2000);
+            Assert.True(Comms.OpenPort());
+            Assert.Equal("OK", Comms.RunCommand("conf term port 2.1").TerminalResponse[0]);
+            Assert.Equal("Hello from Sub Module", Comms.RunCommand("hello?").TerminalResponse[0]);
+
+            AsyncResponseReader Reader = Comms.BeginTerminalCommand("conf term user", ReaderType.TerminalAscii, ReaderParseMode.StripTerminalAddress);
+            Assert.Equal(new[] { "DISCONNECTED" }, ReadAll(Reader));
+            Assert.Null(Reader.Error);
+            Assert.Equal("Hello from Array Controller", Comms.RunCommand("hello?").TerminalResponse[0]);
+            Comms.Close();
+        }
+
+        [Fact]
+        public void StripTerminalAddressReportsPortNotResponding()
+        {
+            TelnetComms Comms = new TelnetComms("127.0.0.1", StartPeer("2.1 BUSY >"), 2000);
+            Assert.True(Comms.OpenPort());
+
+            AsyncResponseReader Reader = Comms.BeginTerminalCommand("conf term user", ReaderType.TerminalAscii, ReaderParseMode.StripTerminalAddress);
+            Assert.Empty(ReadAll(Reader));
+            Assert.Equal("TIMEOUT", Reader.Error);
+            Assert.Equal(new[] { "Port not responding" }, Comms.LastErrors);
+            Comms.Close();
+        }
+    }
+}
