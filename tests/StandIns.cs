@@ -1,9 +1,12 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Threading;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Renmeza.Torridon.Tests
 {
@@ -15,6 +18,7 @@ namespace Renmeza.Torridon.Tests
         public static readonly string RepoRoot = FindRoot();
         public readonly string DataFile = Path.GetTempFileName();
         private readonly System.Collections.Generic.List<Process> mProcesses = new System.Collections.Generic.List<Process>();
+        private readonly System.Collections.Generic.List<string> mSerialLinks = new System.Collections.Generic.List<string>();
 
         private static string FindRoot([CallerFilePath] string ThisFile = "")
         {
@@ -60,6 +64,7 @@ namespace Renmeza.Torridon.Tests
         public void StartSerialLine(string Device, int Port)
         {
             File.Delete(Device);
+            mSerialLinks.Add(Device);
             Process Started = Process.Start(new ProcessStartInfo("socat", "pty,link=" + Device + ",raw,echo=0 tcp:127.0.0.1:" + Port) { UseShellExecute = false });
             mProcesses.Add(Started);
             for (int Tries = 0; Tries < 50 && !File.Exists(Device); Tries++)
@@ -82,6 +87,32 @@ namespace Renmeza.Torridon.Tests
                 }
             }
             File.Delete(DataFile);
+            // socat is killed outright, so its links stay behind
+            mSerialLinks.ForEach(File.Delete);
+        }
+
+        /// <summary>
+        /// A TCP peer on a free port of 127.0.0.1 that echoes each line and answers it with Reply(line)
+        /// </summary>
+        public static int StartPeer(Func<string, string> Reply)
+        {
+            TcpListener Listener = new TcpListener(IPAddress.Loopback, 0);
+            Listener.Start();
+            new Thread(() =>
+            {
+                using (TcpClient Client = Listener.AcceptTcpClient())
+                {
+                    StreamReader In = new StreamReader(Client.GetStream());
+                    StreamWriter Out = new StreamWriter(Client.GetStream()) { AutoFlush = true };
+                    string Line;
+                    while ((Line = In.ReadLine()) != null)
+                    {
+                        Out.Write(Line + "\r\n" + Reply(Line));
+                    }
+                }
+                Listener.Stop();
+            }) { IsBackground = true }.Start();
+            return ((IPEndPoint)Listener.LocalEndpoint).Port;
         }
     }
 }

@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Renmeza.Torridon.Terminal;
 using Xunit;
@@ -39,30 +36,6 @@ namespace Renmeza.Torridon.Tests
                 Thread.Sleep(50);
             }
             return Lines;
-        }
-
-        /// <summary>
-        /// A peer that echoes each line and answers it with Reply (nothing when null)
-        /// </summary>
-        private static int StartPeer(string Reply)
-        {
-            TcpListener Listener = new TcpListener(IPAddress.Loopback, 0);
-            Listener.Start();
-            new Thread(() =>
-            {
-                using (TcpClient Client = Listener.AcceptTcpClient())
-                {
-                    StreamReader In = new StreamReader(Client.GetStream());
-                    StreamWriter Out = new StreamWriter(Client.GetStream()) { AutoFlush = true };
-                    string Line;
-                    while ((Line = In.ReadLine()) != null)
-                    {
-                        Out.Write(Line + "\r\n" + (Reply ?? ""));
-                    }
-                }
-                Listener.Stop();
-            }) { IsBackground = true }.Start();
-            return ((IPEndPoint)Listener.LocalEndpoint).Port;
         }
 
         [Fact]
@@ -121,7 +94,7 @@ namespace Renmeza.Torridon.Tests
         [Fact]
         public void SilentPeerTimesOutAndFailsCheck()
         {
-            TelnetComms Comms = new TelnetComms("127.0.0.1", StartPeer(null), 500);
+            TelnetComms Comms = new TelnetComms("127.0.0.1", StandIns.StartPeer(Line => ""), 500);
             Assert.True(Comms.OpenPort());
 
             SynchronousResponseReader Reply = Comms.RunCommand("ident?");
@@ -149,7 +122,7 @@ namespace Renmeza.Torridon.Tests
         [Fact]
         public void StripTerminalAddressReportsPortNotResponding()
         {
-            TelnetComms Comms = new TelnetComms("127.0.0.1", StartPeer("2.1 BUSY >"), 2000);
+            TelnetComms Comms = new TelnetComms("127.0.0.1", StandIns.StartPeer(Line => "2.1 BUSY >"), 2000);
             Assert.True(Comms.OpenPort());
 
             AsyncResponseReader Reader = Comms.BeginTerminalCommand("conf term user", ReaderType.TerminalAscii, ReaderParseMode.StripTerminalAddress);
