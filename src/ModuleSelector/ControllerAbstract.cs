@@ -14,11 +14,8 @@ using System.Windows.Forms;
 using Renmeza.Torridon.LookAndFeel;
 using Renmeza.Torridon.Terminal;
 using Microsoft.Win32;
-using Torridon_Terminal.Properties;
 using System.Text.RegularExpressions;
 using Timer = System.Threading.Timer;
-using Renmeza.Torridon.RenmezaFirmware;
-using Renmeza.Torridon.Properties;
 
 namespace Renmeza.Torridon.ModuleSelector
 {

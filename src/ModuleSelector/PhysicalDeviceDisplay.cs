@@ -5,7 +5,6 @@ using Renmeza.Controls.TreeGrid;
 using Renmeza.Torridon.LookAndFeel;
 using Renmeza.Torridon.Devices;
 using System.Windows;
-using Renmeza.Torridon.Licencing;
 using System.Drawing;
 
 namespace Renmeza.Torridon.ModuleSelector
@@ -138,7 +137,7 @@ namespace Renmeza.Torridon.ModuleSelector
                     if (mFavouriteDevices.ContainsKey(DeviceToDisplay.IdentityInfo.PrimarySerialNumber) && !DeviceToDisplay.IsControllerSubDevice)
                     {
                         //means this is a favourite device and we need to update the favourite not add a new one
-                        RefreshDeviceDisplay(DeviceToDisplay, null);
+                        RefreshDeviceDisplay(DeviceToDisplay, Array.FindAll(mAttachedDeviceList, Child => DeviceToDisplay.Equals(Child.ParentDevice)));
                         // A favourite that belongs to a multi-device enclosure still gets a second
                         // row under the normal list, so the enclosure member appears both as a
                         // favourite and in its enclosure position; other favourites are updated in
@@ -147,6 +146,8 @@ namespace Renmeza.Torridon.ModuleSelector
                             continue;
                     }
 
+                    if (DeviceToDisplay.ParentDevice != null && mFavouriteDevices.ContainsKey(DeviceToDisplay.ParentDevice.IdentityInfo.PrimarySerialNumber))
+                        continue; // drawn with its favourite parent above
                     TreeGridNodeCollection ParentCollection = mGrid.Nodes;
                     if (DeviceToDisplay.ParentDevice != null)//is a controller sub-module
                     {
