@@ -166,7 +166,7 @@ namespace Renmeza.Torridon.ModuleSelector
             {
                 try
                 {
-                    Progress.FileCount = 2;
+                    Progress.FileCount = AppURL == null ? 1 : 2;
                     Progress.FileName = ExtraFile;
                     Progress.FileNum = 1;
                     Progress.Progress = 0;

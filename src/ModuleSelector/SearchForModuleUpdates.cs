@@ -182,6 +182,7 @@ namespace Renmeza.Torridon.ModuleSelector
                 httpRequest.Method = "GET";
                 WebResponse response = httpRequest.GetResponse();
                 string responseStr = new StreamReader(response.GetResponseStream(), Encoding.UTF8).ReadToEnd();
+                response.Close();
                 int versionTag = responseStr.ToUpper().IndexOf("VER:");
 
                 if (versionTag != -1) //Update information found

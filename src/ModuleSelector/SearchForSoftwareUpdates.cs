@@ -141,6 +141,7 @@ namespace Renmeza.Torridon.ModuleSelector
                 returnInfo.Error = "Error: Scan failed to initialise";
             }
 
+            checker.SoftwareUpdate = returnInfo;
             checker.UpdateHasBeenFound = true;
             return;
         }
@@ -152,6 +153,8 @@ namespace Renmeza.Torridon.ModuleSelector
         private void softwareUpdatescanTimer_Tick(object sender, EventArgs e)
         {
             Trace.TraceInformation("AvailableUpdates.softwareUpdatescanTimer_Tick: Update timer scan tick");
+            if (mSoftwareUpdateChecker.UpdateHasBeenFound == false)
+                return;
             mSoftwareUpdateScanTimer.Stop();
             if(mSoftwareUpdateChecker.UpdateHasBeenFound == true)
             {

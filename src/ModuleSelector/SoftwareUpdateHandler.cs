@@ -55,6 +55,7 @@ namespace Renmeza.Torridon.ModuleSelector
         internal SoftwareUpdateInfo SoftwareUpdate
         {
             get { return mLatestUpdate; }
+            set { mLatestUpdate = value; }
         }
 
         internal bool UpdateHasBeenFound
