@@ -188,7 +188,7 @@ namespace Renmeza.Torridon.ModuleSelector
             static string deviceSNo = "";
             static string accessControlServerURL;
             static bool accessControlCheckServer = false; // Indicates wheather to send /CheckAutherization or /CheckPortPermission
-            static int accessControlServerPollRate;
+            static int accessControlServerPollRate = 1;
             static int accessControlServerPollRetryCount = 0;
             static int accessControlServerTimeout = 0; // timeout for connections to the reservation server
             static int accessControlServerPollMaxRetries;
@@ -374,6 +374,7 @@ namespace Renmeza.Torridon.ModuleSelector
                         {
                             // Enabled but no parsable server URL: no request is sent, access stays
                             // false, and the bad-configuration handler sets terminate.
+                            accessControllerEventArgs = new AccessControllerEventArgs( accessControlServerURL, userName, "", "", true );
                             eventFunction = new EventFunction( RaiseControlServerBadConfigurationEvent );
                         }
                     }
