@@ -71,11 +71,10 @@ namespace Torridon_Terminal
         {
             if (commandLineDevice != null && commandLineDevice.iPAddress != "")
             {
-                if (commandLineStart(commandLineDevice) && mOpenScreens.Count > 0)
+                // access control may have refused the module and ended the program
+                if ((commandLineStart(commandLineDevice) && mOpenScreens.Count > 0) || exitRequested)
                     return;
                 MessageBox.Show("No module could be opened at " + commandLineDevice.iPAddress + " port " + commandLineDevice.portNo, "Torridon Terminal", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                if (exitRequested)
-                    return; // access control refused the module and ended the program
                 commandLineDevice = null;
             }
             mSelectionScreen.Show();
