@@ -71,10 +71,5 @@ namespace Renmeza.Torridon.Devices
                     return new List<string>() { "ERROR: DEMO DEVICE" };
             }
         }
-
-        public override string ToString()
-        {
-            return Name;
-        }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using Renmeza.Torridon.Terminal;
 
@@ -11,7 +12,7 @@ namespace Renmeza.Torridon.Devices
     /// </summary>
     public class AttachedDevice
     {
-        internal const uint SERIAL_TIMEOUT = 1000;
+        private const uint SERIAL_TIMEOUT = 1000;
 
         private DeviceIdentity mIdentity;
         private Dictionary<EnumeratedDeviceTarget.CommsType, EnumeratedDeviceTarget> mConnections;
@@ -257,11 +258,6 @@ namespace Renmeza.Torridon.Devices
             return mIdentity.PrimarySerialNumber == null ? 0 : mIdentity.PrimarySerialNumber.GetHashCode();
         }
 
-        public override string ToString()
-        {
-            return (mIdentity.Name ?? "Module") + " " + mIdentity.PrimarySerialNumber;
-        }
-
         private void RaiseTimeout()
         {
             EventHandler Handler;
@@ -326,29 +322,29 @@ namespace Renmeza.Torridon.Devices
         internal SynchronousResponseReader RunOnLink(string Command)
         {
             ITerminalComms Comms = mComms;
+            SynchronousResponseReader Reply;
             if (Comms == null)
             {
-                SynchronousResponseReader NotOpen = new SynchronousResponseReader(Command, ReaderType.TerminalAscii, ReaderParseMode.Default);
-                NotOpen.Error = "NOT OPEN";
-                NotOpen.TerminalResponse = new List<string>();
-                return NotOpen;
+                Reply = new SynchronousResponseReader(Command, ReaderType.TerminalAscii, ReaderParseMode.Default);
+                Reply.Error = "NOT OPEN";
             }
-            try
+            else
             {
-                SynchronousResponseReader Reply = Comms.RunCommand(Command);
-                if (Reply.TerminalResponse == null)
+                try
                 {
-                    Reply.TerminalResponse = new List<string>();
+                    Reply = Comms.RunCommand(Command);
                 }
-                return Reply;
+                catch (Exception Ex)
+                {
+                    Reply = new SynchronousResponseReader(Command, ReaderType.TerminalAscii, ReaderParseMode.Default);
+                    Reply.Error = Ex.Message;
+                }
             }
-            catch (Exception Ex)
+            if (Reply.TerminalResponse == null)
             {
-                SynchronousResponseReader Failed = new SynchronousResponseReader(Command, ReaderType.TerminalAscii, ReaderParseMode.Default);
-                Failed.Error = Ex.Message;
-                Failed.TerminalResponse = new List<string>();
-                return Failed;
+                Reply.TerminalResponse = new List<string>();
             }
+            return Reply;
         }
 
         /// <summary>
@@ -486,12 +482,7 @@ namespace Renmeza.Torridon.Devices
                 mConnections = Connections;
                 if (mTarget != null && mTarget.DeviceComms == Type && !mConnectionOpen)
                 {
-                    mTarget = null;
-                    foreach (EnumeratedDeviceTarget Other in Connections.Values)
-                    {
-                        mTarget = Other;
-                        break;
-                    }
+                    mTarget = Connections.Values.FirstOrDefault();
                 }
             }
         }

@@ -25,10 +25,6 @@ namespace Renmeza.Torridon.Devices
             ArrayController
         }
 
-        public EnumeratedDeviceTarget()
-        {
-        }
-
         public EnumeratedDeviceTarget(CommsType DeviceComms, string Address, string SerialPort, int Port)
         {
             this.DeviceComms = DeviceComms;

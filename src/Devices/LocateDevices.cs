@@ -42,7 +42,6 @@ namespace Renmeza.Torridon.Devices
         public int LanTimeout
         {
             get { return mParameters.LanTimeout; }
-            set { mParameters.LanTimeout = value; }
         }
 
         /// <summary>
@@ -80,7 +79,7 @@ namespace Renmeza.Torridon.Devices
         {
             foreach (AttachedDevice Device in mDevices)
             {
-                if (Device.mParent == Parent && !Ordered.Contains(Device))
+                if (Device.mParent == Parent)
                 {
                     Ordered.Add(Device);
                     AddWithChildren(Device, Ordered);
@@ -128,7 +127,8 @@ namespace Renmeza.Torridon.Devices
                     {
                         foreach (string Port in SerialPort.GetPortNames())
                         {
-                            bool Usb = Port.ToUpperInvariant().Contains("USB") || Port.ToUpperInvariant().Contains("ACM");
+                            string Name = Port.ToUpperInvariant();
+                            bool Usb = Name.Contains("USB") || Name.Contains("ACM");
                             if (Usb == (Scan == EnumeratedDeviceTarget.CommsType.Usb))
                             {
                                 Targets.Add(new EnumeratedDeviceTarget(Scan, null, Port, 0));
@@ -152,21 +152,7 @@ namespace Renmeza.Torridon.Devices
                     mRunningScans.Add(Scan);
                     mActiveScans++;
                 }
-                EnumeratedDeviceTarget.CommsType ThisScan = Scan;
-                StartThread(() =>
-                {
-                    try
-                    {
-                        ScanLink(ThisScan, Targets, Generation);
-                    }
-                    finally
-                    {
-                        lock (mScanLock)
-                        {
-                            mRunningScans.Remove(ThisScan);
-                        }
-                    }
-                });
+                StartThread(() => ScanLink(Scan, Targets, Generation));
             }
             return Errors.Count == 0;
         }
@@ -474,6 +460,7 @@ namespace Renmeza.Torridon.Devices
             {
                 lock (mScanLock)
                 {
+                    mRunningScans.Remove(Scan);
                     mActiveScans--;
                 }
             }
@@ -520,11 +507,15 @@ namespace Renmeza.Torridon.Devices
                 {
                     EnumeratedDeviceTarget Known;
                     bool ModeChanged = Listed.DeviceMode != Device.DeviceMode;
+                    bool NewTarget = !Listed.AvailableConnectionTypes.TryGetValue(Target.DeviceComms, out Known) || !SameTarget(Known, Target);
                     Listed.IdentityInfo = Device.IdentityInfo;
                     Listed.IdentificationErrors = Device.IdentificationErrors;
-                    if (!Listed.AvailableConnectionTypes.TryGetValue(Target.DeviceComms, out Known) || !SameTarget(Known, Target) || ModeChanged)
+                    if (NewTarget)
                     {
-                        Listed.AddConnection(Known == null || !SameTarget(Known, Target) ? Target : Known);
+                        Listed.AddConnection(Target);
+                    }
+                    if (NewTarget || ModeChanged)
+                    {
                         Changed.Add(Listed);
                         if (Listed.mParent != null && Listed.mParent.IsEnclosure)
                         {
@@ -572,7 +563,7 @@ namespace Renmeza.Torridon.Devices
                         Changed.Add(Device);
                         continue;
                     }
-                    foreach (AttachedDevice Child in mDevices.FindAll(Other => ReferenceEquals(Other.mParent, Device)))
+                    foreach (AttachedDevice Child in FindChildren(Device))
                     {
                         Child.SetConnections(new Dictionary<EnumeratedDeviceTarget.CommsType, EnumeratedDeviceTarget>());
                         mDevices.Remove(Child);
@@ -582,7 +573,7 @@ namespace Renmeza.Torridon.Devices
                     mControllerErrors.Remove(Device);
                     Removed.Add(Device);
                 }
-                foreach (AttachedDevice Enclosure in mDevices.FindAll(Other => Other.IsEnclosure && !mDevices.Exists(Member => ReferenceEquals(Member.mParent, Other))))
+                foreach (AttachedDevice Enclosure in mDevices.FindAll(Other => Other.IsEnclosure && FindChildren(Other).Length == 0))
                 {
                     mDevices.Remove(Enclosure);
                     Changed.Remove(Enclosure);
@@ -591,7 +582,7 @@ namespace Renmeza.Torridon.Devices
                 UpdateEnclosures();
                 if (Parent != null)
                 {
-                    Parent.NumberOfSubDevices = mDevices.FindAll(Other => ReferenceEquals(Other.mParent, Parent)).Count;
+                    Parent.NumberOfSubDevices = FindChildren(Parent).Length;
                 }
             }
             foreach (AttachedDevice Device in Removed)
@@ -612,7 +603,8 @@ namespace Renmeza.Torridon.Devices
             foreach (AttachedDevice Enclosure in mDevices.FindAll(Other => Other.IsEnclosure))
             {
                 Dictionary<EnumeratedDeviceTarget.CommsType, EnumeratedDeviceTarget> Connections = new Dictionary<EnumeratedDeviceTarget.CommsType, EnumeratedDeviceTarget>();
-                foreach (AttachedDevice Member in mDevices.FindAll(Other => ReferenceEquals(Other.mParent, Enclosure)))
+                AttachedDevice[] Members = FindChildren(Enclosure);
+                foreach (AttachedDevice Member in Members)
                 {
                     foreach (KeyValuePair<EnumeratedDeviceTarget.CommsType, EnumeratedDeviceTarget> Connection in Member.AvailableConnectionTypes)
                     {
@@ -620,7 +612,7 @@ namespace Renmeza.Torridon.Devices
                     }
                 }
                 Enclosure.SetConnections(Connections);
-                Enclosure.NumberOfSubDevices = mDevices.FindAll(Other => ReferenceEquals(Other.mParent, Enclosure)).Count;
+                Enclosure.NumberOfSubDevices = Members.Length;
             }
         }
 
@@ -683,7 +675,7 @@ namespace Renmeza.Torridon.Devices
             lock (mDevicesLock)
             {
                 Controller.HasBeenScannedForSubDevices = true;
-                Controller.NumberOfSubDevices = mDevices.FindAll(Other => ReferenceEquals(Other.mParent, Controller)).Count;
+                Controller.NumberOfSubDevices = FindChildren(Controller).Length;
                 mControllerErrors[Controller] = Error;
             }
             EventHandler Handler = ControllerScanComplete;

@@ -1,4 +1,3 @@
-using System;
 using System.Drawing;
 
 namespace Renmeza.Torridon.LookAndFeel
@@ -9,20 +8,12 @@ namespace Renmeza.Torridon.LookAndFeel
     /// </summary>
     internal static class Resources
     {
-        private static readonly Bitmap mFavourite = new Bitmap(16, 16);
-        private static readonly Bitmap mNotFavourite = new Bitmap(16, 16);
-        private static readonly Bitmap mBlank = new Bitmap(16, 16);
-        private static readonly Bitmap mLocked = new Bitmap(16, 16);
-        private static readonly Bitmap mError = new Bitmap(16, 16);
-        private static readonly Bitmap mUpdateIcon = new Bitmap(16, 16);
-        private static readonly Bitmap mIncompleteDevice = new Bitmap(16, 16);
-
-        internal static Bitmap Favourite { get { return mFavourite; } }
-        internal static Bitmap NotFavourite { get { return mNotFavourite; } }
-        internal static Bitmap Blank { get { return mBlank; } }
-        internal static Bitmap Locked { get { return mLocked; } }
-        internal static Bitmap Error { get { return mError; } }
-        internal static Bitmap UpdateIcon { get { return mUpdateIcon; } }
-        internal static Bitmap IncompleteDevice { get { return mIncompleteDevice; } }
+        internal static readonly Bitmap Favourite = new Bitmap(16, 16);
+        internal static readonly Bitmap NotFavourite = new Bitmap(16, 16);
+        internal static readonly Bitmap Blank = new Bitmap(16, 16);
+        internal static readonly Bitmap Locked = new Bitmap(16, 16);
+        internal static readonly Bitmap Error = new Bitmap(16, 16);
+        internal static readonly Bitmap UpdateIcon = new Bitmap(16, 16);
+        internal static readonly Bitmap IncompleteDevice = new Bitmap(16, 16);
     }
 }

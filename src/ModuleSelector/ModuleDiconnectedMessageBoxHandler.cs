@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 
@@ -18,15 +17,14 @@ namespace Renmeza.Torridon.ModuleSelector
         }
 
         /// <summary>
-        /// Blocks until the user closes the message. Returns false when the module's message was
-        /// already open.
+        /// Blocks until the user closes the message.
         /// </summary>
-        public bool ShowDisconnectedMessage(IWin32Window Owner, string SerialNumber, string Message)
+        public void ShowDisconnectedMessage(IWin32Window Owner, string SerialNumber, string Message)
         {
             lock (mModulesShowingMessage)
             {
                 if (mModulesShowingMessage.Contains(SerialNumber))
-                    return false;
+                    return;
                 mModulesShowingMessage.Add(SerialNumber);
             }
             try
@@ -40,7 +38,6 @@ namespace Renmeza.Torridon.ModuleSelector
                     mModulesShowingMessage.Remove(SerialNumber);
                 }
             }
-            return true;
         }
     }
 }

@@ -20,7 +20,6 @@ namespace Renmeza.Torridon.ModuleSelector
         private LocateDevices mLocator;
         private PhysicalDeviceDisplay mDisplay;
         private TreeGridView mGrid;
-        private ToolStrip mToolbar;
         private ListBox mDemoList;
         private ToolStripStatusLabel mStatus;
         private Timer mRedrawTimer;
@@ -32,14 +31,13 @@ namespace Renmeza.Torridon.ModuleSelector
         {
             mController = Controller;
             mLocator = Locator;
-            mFavourites = new Dictionary<string, AttachedDevice>();
 
             this.Text = "Torridon Terminal - Module Selector";
             this.ClientSize = new Size(1180, 440);
             this.StartPosition = FormStartPosition.CenterScreen;
 
-            mToolbar = new ToolStrip();
-            mToolbar.Items.AddRange(ToolbarItems);
+            ToolStrip Toolbar = new ToolStrip();
+            Toolbar.Items.AddRange(ToolbarItems);
 
             mGrid = new TreeGridView()
             {
@@ -102,7 +100,7 @@ namespace Renmeza.Torridon.ModuleSelector
 
             this.Controls.Add(mGrid);
             this.Controls.Add(mDemoList);
-            this.Controls.Add(mToolbar);
+            this.Controls.Add(Toolbar);
             this.Controls.Add(Status);
 
             mDisplay = new PhysicalDeviceDisplay(mGrid);
@@ -135,11 +133,6 @@ namespace Renmeza.Torridon.ModuleSelector
             DataGridViewTextBoxColumn Column = new DataGridViewTextBoxColumn() { Name = Name, HeaderText = Header, ReadOnly = true, SortMode = DataGridViewColumnSortMode.NotSortable };
             mGrid.Columns.Add(Column);
             return Column;
-        }
-
-        internal ToolStrip Toolbar
-        {
-            get { return mToolbar; }
         }
 
         internal TreeGridView Grid
@@ -323,7 +316,7 @@ namespace Renmeza.Torridon.ModuleSelector
         /// <summary>
         /// Opens the module with the connection named in its row.
         /// </summary>
-        internal void OpenDevice(AttachedDevice Device, string Connection)
+        private void OpenDevice(AttachedDevice Device, string Connection)
         {
             if (Device.AvailableConnectionTypes.Count < 1 || string.IsNullOrEmpty(Connection))
             {

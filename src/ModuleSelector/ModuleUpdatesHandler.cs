@@ -28,7 +28,8 @@ namespace Renmeza.Torridon.ModuleSelector
             foreach (string line in UpdateText.Split('\n'))
             {
                 int colon = line.IndexOf(':');
-                if (colon < 0 || (update == null && line.Substring(0, colon).Trim().ToUpper() != "VER"))
+                string key = colon < 0 ? null : line.Substring(0, colon).Trim().ToUpper();
+                if (key == null || (update == null && key != "VER"))
                 {
                     continue;
                 }
@@ -37,7 +38,7 @@ namespace Renmeza.Torridon.ModuleSelector
                 string number = numberAndVersion.Length > 1 ? numberAndVersion[0] : null;
                 try
                 {
-                    switch (line.Substring(0, colon).Trim().ToUpper())
+                    switch (key)
                     {
                         case "VER":
                             update = new ModuleUpdateInfo();

@@ -27,7 +27,6 @@ namespace Renmeza.Torridon.ModuleSelector
         private TabControl mTabs;
         private TabPage mAliasPage;
         private ComboBox mUpdateFrequency;
-        private ListBox mLastScans;
         private CheckBox mKeepOnTop;
         private CheckedListBox mConnections;
         private TextBox mLanAddresses;
@@ -55,12 +54,12 @@ namespace Renmeza.Torridon.ModuleSelector
             mKeepOnTop = new CheckBox() { Text = "Keep the module selector on top", Left = 10, Top = 44, Width = 300, Checked = Settings.Default.KeepOnTop };
             General.Controls.Add(mKeepOnTop);
             General.Controls.Add(new Label() { Text = "Last update scan per product:", Left = 10, Top = 78, AutoSize = true });
-            mLastScans = new ListBox() { Left = 10, Top = 98, Width = 440, Height = 180 };
+            ListBox LastScans = new ListBox() { Left = 10, Top = 98, Width = 440, Height = 180 };
             foreach (KeyValuePair<string, string> Scan in ReadPairs(Settings.Default.LastProductScans))
             {
-                mLastScans.Items.Add(Scan.Key + ": " + Scan.Value);
+                LastScans.Items.Add(Scan.Key + ": " + Scan.Value);
             }
-            General.Controls.Add(mLastScans);
+            General.Controls.Add(LastScans);
 
             TabPage Connections = new TabPage("Connections");
             Connections.Controls.Add(new Label() { Text = "Scan for modules on:", Left = 10, Top = 10, AutoSize = true });
@@ -221,8 +220,9 @@ namespace Renmeza.Torridon.ModuleSelector
             List<string> Entries = new List<string>();
             foreach (string Line in (Text ?? "").Split('\r', '\n'))
             {
-                if (Line.Trim().Length > 0)
-                    Entries.Add(Line.Trim());
+                string Entry = Line.Trim();
+                if (Entry.Length > 0)
+                    Entries.Add(Entry);
             }
             return Entries;
         }

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 
@@ -18,8 +17,6 @@ namespace Renmeza.Torridon.Terminal
     public enum ReaderStatus
     {
         Waiting,
-        Sent,
-        Receiving,
         Complete,
         Closed
     }
@@ -31,16 +28,7 @@ namespace Renmeza.Torridon.Terminal
     {
         public SynchronousResponseReader(string Command, ReaderType ReadType, ReaderParseMode ParseMode)
         {
-            this.Command = Command;
-            this.ReadType = ReadType;
-            this.ParseMode = ParseMode;
         }
-
-        public string Command { get; private set; }
-
-        public ReaderType ReadType { get; private set; }
-
-        public ReaderParseMode ParseMode { get; private set; }
 
         public bool CommandSent { get; set; }
 
@@ -52,15 +40,7 @@ namespace Renmeza.Torridon.Terminal
 
         public ReaderStatus Status
         {
-            get
-            {
-                if (ResponseRecieved || Error != null)
-                {
-                    return ReaderStatus.Complete;
-                }
-
-                return CommandSent ? ReaderStatus.Sent : ReaderStatus.Waiting;
-            }
+            get { return ResponseRecieved || Error != null ? ReaderStatus.Complete : ReaderStatus.Waiting; }
         }
 
         /// <summary>
@@ -80,14 +60,11 @@ namespace Renmeza.Torridon.Terminal
         public AsyncResponseReader(string Command, ReaderType ReadType, ReaderParseMode ParseMode)
         {
             this.Command = Command;
-            this.ReadType = ReadType;
             this.ParseMode = ParseMode;
             TerminalQueue = new ConcurrentQueue<string>();
         }
 
         public string Command { get; private set; }
-
-        public ReaderType ReadType { get; private set; }
 
         public ReaderParseMode ParseMode { get; private set; }
 
@@ -107,17 +84,12 @@ namespace Renmeza.Torridon.Terminal
         /// </summary>
         public ReaderStatus GetAsyncReaderStatus()
         {
-            if (ResponseComplete)
+            if (!ResponseComplete)
             {
-                return TerminalQueue.IsEmpty ? ReaderStatus.Closed : ReaderStatus.Complete;
+                return ReaderStatus.Waiting;
             }
 
-            if (ResponseStarted)
-            {
-                return ReaderStatus.Receiving;
-            }
-
-            return CommandSent ? ReaderStatus.Sent : ReaderStatus.Waiting;
+            return TerminalQueue.IsEmpty ? ReaderStatus.Closed : ReaderStatus.Complete;
         }
     }
 }

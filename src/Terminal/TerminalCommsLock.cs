@@ -8,7 +8,7 @@ namespace Renmeza.Torridon.Terminal
     /// </summary>
     internal class TerminalCommsLock : IDisposable
     {
-        private object mLock;
+        private readonly object mLock;
 
         public TerminalCommsLock(ITerminalComms Comms)
         {
@@ -18,11 +18,7 @@ namespace Renmeza.Torridon.Terminal
 
         public void Dispose()
         {
-            if (mLock != null)
-            {
-                Monitor.Exit(mLock);
-                mLock = null;
-            }
+            Monitor.Exit(mLock);
         }
     }
 }

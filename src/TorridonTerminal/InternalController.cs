@@ -48,7 +48,7 @@ namespace Torridon_Terminal
             // Each item's own Click, since Mono raises ItemClicked only for items not in the overflow.
             foreach (ToolStripItem Item in mToolbarItems)
             {
-                Item.Click += (s, e) => MsToolbar_ItemClicked(mSelectionScreen.Toolbar, new ToolStripItemClickedEventArgs((ToolStripItem)s));
+                Item.Click += (s, e) => MsToolbar_ItemClicked(s, new ToolStripItemClickedEventArgs((ToolStripItem)s));
             }
             mSelectionScreen.FormClosed += (s, e) => ExitProgram();
             EnableAdvancedOption(mAdvancedMode);
@@ -347,7 +347,6 @@ namespace Torridon_Terminal
 
         protected internal override void Check_AdvancedMode(bool Check)
         {
-            mAdvancedModeButton.Checked = Check;
             Settings.Default.AdvancedMode = Check;
             Settings.Default.Save();
             EnableAdvancedOption(Check);

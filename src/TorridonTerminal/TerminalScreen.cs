@@ -75,9 +75,6 @@ namespace Torridon_Terminal
             get { return mIsConnected; }
         }
 
-        /// <summary>
-        /// The text shown so far.
-        /// </summary>
         internal string OutputText
         {
             get { return mOutput.Text; }

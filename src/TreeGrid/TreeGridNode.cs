@@ -1,4 +1,3 @@
-using System;
 using System.ComponentModel;
 using System.Windows.Forms;
 
@@ -73,10 +72,10 @@ namespace Renmeza.Controls.TreeGrid
             get { return mParent == null || mParent.mIsRoot ? 0 : mParent.Level + 1; }
         }
 
-        public bool Expand()
+        public void Expand()
         {
             if (mIsExpanded)
-                return false;
+                return;
             mIsExpanded = true;
             if (IsSited)
             {
@@ -86,19 +85,17 @@ namespace Renmeza.Controls.TreeGrid
                     Index = Child.SiteAt(Index);
                 }
             }
-            return true;
         }
 
-        public bool Collapse()
+        public void Collapse()
         {
             if (!mIsExpanded)
-                return false;
+                return;
             foreach (TreeGridNode Child in mNodes)
             {
                 Child.Unsite();
             }
             mIsExpanded = false;
-            return true;
         }
 
         /// <summary>

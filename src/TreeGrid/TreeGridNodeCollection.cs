@@ -1,4 +1,3 @@
-using System;
 using System.Collections;
 using System.Collections.Generic;
 
@@ -23,11 +22,6 @@ namespace Renmeza.Controls.TreeGrid
             get { return mList.Count; }
         }
 
-        public TreeGridNode this[int Index]
-        {
-            get { return mList[Index]; }
-        }
-
         /// <summary>
         /// Adds a node with a cell for every column. It becomes a grid row at once when the
         /// collection is the grid's own (its owner is the hidden root) or its owner is expanded and sited.
@@ -38,29 +32,22 @@ namespace Renmeza.Controls.TreeGrid
             Node.mGrid = mOwner.mGrid;
             Node.mParent = mOwner;
             Node.CreateCells(Node.mGrid);
+            mList.Add(Node);
             if (mOwner.mIsRoot)
             {
-                mList.Add(Node);
                 Node.mGrid.GridRows.Add(Node);
             }
-            else
+            else if (mOwner.IsSited && mOwner.IsExpanded)
             {
-                int Index = mOwner.IsSited ? mOwner.IndexAfter() : -1;
-                mList.Add(Node);
-                if (Index >= 0 && mOwner.IsExpanded)
-                {
-                    Node.SiteAt(Index);
-                }
+                Node.SiteAt(mOwner.IndexAfter());
             }
             return Node;
         }
 
-        public bool Remove(TreeGridNode Node)
+        public void Remove(TreeGridNode Node)
         {
-            if (!mList.Remove(Node))
-                return false;
-            Node.Unsite();
-            return true;
+            if (mList.Remove(Node))
+                Node.Unsite();
         }
 
         public void Clear()

@@ -54,7 +54,7 @@ namespace Renmeza.Controls.TreeGrid
             base.OnMouseClick(e);
             HitTestInfo Hit = HitTest(e.X, e.Y);
             if (Hit.Type == DataGridViewHitTestType.RowHeader && Hit.RowIndex >= 0)
-                ToggleNode(this.Rows[Hit.RowIndex] as TreeGridNode);
+                ToggleNode(base.Rows[Hit.RowIndex] as TreeGridNode);
         }
 
         /// <summary>
@@ -81,7 +81,7 @@ namespace Renmeza.Controls.TreeGrid
         protected override void OnRowPostPaint(DataGridViewRowPostPaintEventArgs e)
         {
             base.OnRowPostPaint(e);
-            TreeGridNode Node = this.Rows[e.RowIndex] as TreeGridNode;
+            TreeGridNode Node = base.Rows[e.RowIndex] as TreeGridNode;
             if (Node == null || !this.RowHeadersVisible)
                 return;
             int Left = e.RowBounds.Left + 4 + Node.Level * INDENT_WIDTH;
@@ -108,11 +108,6 @@ namespace Renmeza.Controls.TreeGrid
         internal TreeGridRows(DataGridViewRowCollection Rows)
         {
             mRows = Rows;
-        }
-
-        public int Count
-        {
-            get { return mRows.Count; }
         }
 
         public DataGridViewRow this[int Index]

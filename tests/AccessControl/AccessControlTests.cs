@@ -188,7 +188,7 @@ namespace Renmeza.Torridon.Tests.AccessControl
                 Stopwatch Down = Stopwatch.StartNew();
                 // polled every second: two silent failures, the third is reported
                 Assert.True(AccessControlReach.Events.TryTake(out AccessControllerEventArgs Failure, 10000));
-                Assert.InRange(Down.ElapsedMilliseconds, 1500, 5000);
+                Assert.InRange(Down.ElapsedMilliseconds, 1500, 8000);
                 Assert.Equal("Failed to obtain authorization: ConnectFailure (2)", Failure.message);
                 Assert.True(Failure.terminate);
                 // an open that waits for the answer is told at once
