@@ -18,7 +18,7 @@ python3 stubs/access_standin.py 5090 &
 config="${XDG_DATA_HOME:-$HOME/.local/share}/Renmeza/Torridon Terminal.exe_Url_$(printf 'file://%s/Torridon%%20Terminal.exe' "${out// /%20}" | sha1sum | cut -c1-40)"
 if [ ! -f "$config/user.config" ]; then
     mkdir -p "$config"
-    printf '<?xml version="1.0" encoding="utf-8"?>\n<configuration><userSettings><Renmeza.Torridon.ModuleSelector.Properties.Settings>\n<setting name="LanAddresses" serializeAs="String"><value>%s</value></setting>\n<setting name="Favourites" serializeAs="String"><value>10009</value></setting>\n</Renmeza.Torridon.ModuleSelector.Properties.Settings></userSettings></configuration>\n' \
+    printf '<?xml version="1.0" encoding="utf-8"?>\n<configuration><configSections><sectionGroup name="userSettings" type="System.Configuration.UserSettingsGroup, System, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089">\n<section name="Renmeza.Torridon.ModuleSelector.Properties.Settings" type="System.Configuration.ClientSettingsSection, System, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089" />\n</sectionGroup></configSections><userSettings><Renmeza.Torridon.ModuleSelector.Properties.Settings>\n<setting name="LanAddresses" serializeAs="String"><value>%s</value></setting>\n<setting name="Favourites" serializeAs="String"><value>10009</value></setting>\n</Renmeza.Torridon.ModuleSelector.Properties.Settings></userSettings></configuration>\n' \
         "$(printf '127.0.0.1:%s\n' 5002 5003 5004 5010)" > "$config/user.config"
 fi
 sleep 1
