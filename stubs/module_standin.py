@@ -1,13 +1,24 @@
 #!/usr/bin/env python3
 """Stand-in for Renmeza module hardware (no part of the program).
 
-Serves the module protocol of DESIGN.md on TCP ports of 127.0.0.1, one module (or array
-controller with its sub-modules) per section of a plain data file:
+Serves modules on TCP ports of 127.0.0.1, one module (or array controller with its
+sub-modules) per section of a plain data file:
   [6001,6002]   one module answering on ports 6001 and 6002
   [6010/2.1]    the sub-module at address 2.1 of the controller on port 6010
   KEY: value    the ident? reply lines, in order; USER: <id> (the user id the module wants)
                 and LANPIC: YES (it has a separate LAN PIC) are settings, not replied
-The file is re-read at every new connection.
+The file is re-read at every new connection. Each command line is echoed with CRLF, then
+answered with reply lines ending in CRLF and the prompt ">":
+  hello?                  Hello from <NAME>
+  ident?                  the KEY: value lines (MODE: BOOT once "conf mode boot" was sent)
+  conf user?              NONE, or REQUIRED until "conf user <USER>" on this connection
+  conf user <id>          OK, or ERROR: INVALID USER
+  conf mode boot, *rst, conf term user    OK
+  conf eth term on|off    OK with LANPIC: YES, else ERROR: NOT SUPPORTED
+  anything else           ERROR: UNKNOWN COMMAND
+An array controller (CONTROLLER: YES) also answers "conf array list?" (its sub-module addresses,
+or NONE) and "conf term port <address>" (OK, or ERROR: NO MODULE); after OK its sub-module
+answers every command until "conf term user", answered "<address> DISCONNECTED >" alone.
 Usage: module_standin.py [DATAFILE]
 """
 import os

@@ -9,6 +9,7 @@ cd "$(dirname "$0")/.."
 out=$PWD/stubs/bin
 gcc -shared -fPIC -o stubs/libptyserial.so stubs/ptyserial.c -ldl
 dotnet build -nologo -v q -clp:ErrorsOnly -o "$out" src/TorridonTerminal/TorridonTerminal.csproj
+dotnet build -nologo -v q -clp:ErrorsOnly -o "$out" stubs/updater/TorridonUpdater.csproj
 trap 'kill $(jobs -p) 2>/dev/null' EXIT
 python3 stubs/module_standin.py stubs/modules.txt &
 python3 stubs/web_standin.py 5080 &

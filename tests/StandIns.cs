@@ -1,10 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using System.Windows.Forms;
+using Renmeza.Torridon.Devices;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -17,8 +21,8 @@ namespace Renmeza.Torridon.Tests
     {
         public static readonly string RepoRoot = FindRoot();
         public readonly string DataFile = Path.GetTempFileName();
-        private readonly System.Collections.Generic.List<Process> mProcesses = new System.Collections.Generic.List<Process>();
-        private readonly System.Collections.Generic.List<string> mSerialLinks = new System.Collections.Generic.List<string>();
+        private readonly List<Process> mProcesses = new List<Process>();
+        private readonly List<string> mSerialLinks = new List<string>();
 
         private static string FindRoot([CallerFilePath] string ThisFile = "")
         {
@@ -89,6 +93,46 @@ namespace Renmeza.Torridon.Tests
             File.Delete(DataFile);
             // socat is killed outright, so its links stay behind
             mSerialLinks.ForEach(File.Delete);
+        }
+
+        /// <summary>
+        /// Scans with a locator of its own, which it returns once the scan has ended
+        /// </summary>
+        public static LocateDevices Scan(List<string> LanAddresses, params EnumeratedDeviceTarget.CommsType[] Types)
+        {
+            LocateDevices Locator = new LocateDevices(new LocateParameters() { LanTimeout = 2000 });
+            Locator.LanAddresses = LanAddresses;
+            List<string> Errors;
+            Locator.ScanForDevices(out Errors, new List<EnumeratedDeviceTarget.CommsType>(Types));
+            for (int Waits = 0; Locator.GetStatusOfScan() == ScanStautus.Running && Waits < 300; Waits++)
+            {
+                Thread.Sleep(100);
+            }
+            return Locator;
+        }
+
+        /// <summary>
+        /// Waits up to Milliseconds for an open form titled Title, such as a message box, and closes
+        /// it on the UI thread of Ui; false when none opened
+        /// </summary>
+        public static bool Answer(Control Ui, string Title, int Milliseconds)
+        {
+            for (Stopwatch Waited = Stopwatch.StartNew(); Waited.ElapsedMilliseconds < Milliseconds; Thread.Sleep(100))
+            {
+                if ((bool)Ui.Invoke(new Func<bool>(() =>
+                {
+                    Form Open = Application.OpenForms.Cast<Form>().FirstOrDefault(Shown => Shown.Text == Title);
+                    if (Open != null)
+                    {
+                        Open.Close();
+                    }
+                    return Open != null;
+                })))
+                {
+                    return true;
+                }
+            }
+            return false;
         }
 
         /// <summary>

@@ -208,6 +208,16 @@ namespace Renmeza.Torridon.Devices
         }
 
         /// <summary>
+        /// Switches the module to its bootloader with the open link's own switch; false when the
+        /// link is not open, refuses (Telnet) or fails
+        /// </summary>
+        public bool SetToBootloaderMode()
+        {
+            ITerminalComms Comms = mComms;
+            return Comms != null && Comms.SetToBootloaderMode();
+        }
+
+        /// <summary>
         /// Starts a command on the open link; its reply lines are queued as they arrive
         /// </summary>
         public AsyncResponseReader BeginTerminalCommand(string Command)

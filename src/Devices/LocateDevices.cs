@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO.Ports;
 using System.Net.Sockets;
 using System.Threading;
+using Microsoft.Win32;
 using Renmeza.Torridon.Terminal;
 
 namespace Renmeza.Torridon.Devices
@@ -127,9 +128,7 @@ namespace Renmeza.Torridon.Devices
                     {
                         foreach (string Port in SerialPort.GetPortNames())
                         {
-                            string Name = Port.ToUpperInvariant();
-                            bool Usb = Name.Contains("USB") || Name.Contains("ACM");
-                            if (Usb == (Scan == EnumeratedDeviceTarget.CommsType.Usb))
+                            if (IsUsbPort(Port) == (Scan == EnumeratedDeviceTarget.CommsType.Usb))
                             {
                                 Targets.Add(new EnumeratedDeviceTarget(Scan, null, Port, 0));
                             }
@@ -354,6 +353,26 @@ namespace Renmeza.Torridon.Devices
                 return null;
             }
             return new EnumeratedDeviceTarget(EnumeratedDeviceTarget.CommsType.Telnet, Parts[0], null, Port);
+        }
+
+        /// <summary>
+        /// Whether Port is a USB port: by the driver the Windows serial device map lists it under
+        /// (\Device\Serial... for a built-in port), else by its name
+        /// </summary>
+        private static bool IsUsbPort(string Port)
+        {
+            using (RegistryKey Map = Registry.LocalMachine.OpenSubKey("HARDWARE\\DEVICEMAP\\SERIALCOMM"))
+            {
+                foreach (string Device in Map == null ? new string[0] : Map.GetValueNames())
+                {
+                    if (Port.Equals(Map.GetValue(Device)))
+                    {
+                        return !Device.StartsWith("\\Device\\Serial");
+                    }
+                }
+            }
+            string Name = Port.ToUpperInvariant();
+            return Name.Contains("USB") || Name.Contains("ACM");
         }
 
         private List<EnumeratedDeviceTarget> ListSubTargets(AttachedDevice Controller, bool OpenControllerLink, out string Error)

@@ -187,6 +187,19 @@ namespace Renmeza.Torridon.ModuleSelector
         }
 
         /// <summary>
+        /// Sets each selected module to the connection that its row shows.
+        /// </summary>
+        internal void UseShownConnections()
+        {
+            foreach (DataGridViewRow Row in mGrid.SelectedRows)
+            {
+                string Connection = Convert.ToString(Row.Cells["colConnection"].Value);
+                if (mDisplay.RowForValidDevice(Row.Index) && Connection != "")
+                    ((AttachedDevice)Row.Tag).ChangeConnectionType(EnumHandler.GetEnumFormDescription<EnumeratedDeviceTarget.CommsType>(Connection));
+            }
+        }
+
+        /// <summary>
         /// Clears the grid and scans the connection types of the saved preferences, including the
         /// saved LAN addresses. Found modules are drawn as the scan reports them.
         /// </summary>

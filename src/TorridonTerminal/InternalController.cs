@@ -19,6 +19,7 @@ namespace Torridon_Terminal
     {
         private const int WM_DEVICECHANGE = 0x0219;
         private const int DBT_DEVICEARRIVAL = 0x8000;
+        private const int DBT_DEVICEREMOVECOMPLETE = 0x8004;
         private const string UPDATER_FILE = "Torridon Updater.exe";
 
         private ToolStripItem[] mToolbarItems;
@@ -34,6 +35,7 @@ namespace Torridon_Terminal
         private ToolStripButton mShowLanPicsButton;
         private ToolStripButton mHideLanPicsButton;
         private List<TerminalScreen> mOpenScreens = new List<TerminalScreen>();
+        private bool mShowingAccessMessage;
 
         public InternalController(string[] Args)
         {
@@ -93,7 +95,12 @@ namespace Torridon_Terminal
                 return;
             this.BeginInvoke(new Action(() =>
             {
+                // one message at a time, and none once the program is stopping
+                if (mShowingAccessMessage || exitRequested)
+                    return;
+                mShowingAccessMessage = true;
                 MessageBox.Show(e.message, "Access Control", MessageBoxButtons.OK, e.terminate ? MessageBoxIcon.Error : MessageBoxIcon.Information);
+                mShowingAccessMessage = false;
                 if (e.terminate)
                     Stop();
             }));
@@ -188,6 +195,7 @@ namespace Torridon_Terminal
             {
                 if (MessageBox.Show(mSelectionScreen, "Switch the selected modules to boot mode?", "Boot Mode", MessageBoxButtons.YesNo) == DialogResult.Yes)
                 {
+                    mSelectionScreen.UseShownConnections();
                     Result = SwitchToBootMode(mSelectionScreen.SelectedDevices);
                     MessageBox.Show(mSelectionScreen, Result ?? "The modules are in boot mode", "Boot Mode");
                     mSelectionScreen.LoadPhysicalDeviceList();
@@ -400,7 +408,7 @@ namespace Torridon_Terminal
         }
 
         /// <summary>
-        /// Sends "conf mode boot" to each module. Returns null when all switched, else the failures.
+        /// Switches each module with its link's own switch. Returns null when all switched, else the failures.
         /// </summary>
         protected internal override string SwitchToBootMode(List<AttachedDevice> DevicesToSwitch)
         {
@@ -412,8 +420,7 @@ namespace Torridon_Terminal
                     Errors.Add("Failed to open " + Device.IdentityInfo.PrimarySerialNumber);
                     continue;
                 }
-                List<string> Reply = Device.ExecuteTerminalCommand("conf mode boot").TerminalResponse;
-                if (Reply == null || Reply.Count == 0 || Reply[0] != "OK")
+                if (!Device.SetToBootloaderMode())
                     Errors.Add(Device.IdentityInfo.PrimarySerialNumber + " did not switch to boot mode");
                 Device.CloseConnection();
             }
@@ -480,7 +487,7 @@ namespace Torridon_Terminal
 
         protected override void WndProc(ref Message m)
         {
-            if (m.Msg == WM_DEVICECHANGE && m.WParam.ToInt32() == DBT_DEVICEARRIVAL)
+            if (m.Msg == WM_DEVICECHANGE && (m.WParam.ToInt32() == DBT_DEVICEARRIVAL || m.WParam.ToInt32() == DBT_DEVICEREMOVECOMPLETE))
             {
                 UsbDeviceChange();
             }

@@ -147,7 +147,7 @@ namespace Torridon_Terminal
             if (Reader.Error != null)
             {
                 AppendLine("[" + Reader.Error + "]");
-                LinkLost = LinkLost || Reader.Error == "TIMEOUT" || Reader.Error == "NO RESPONSE";
+                LinkLost = true;
                 mReader = null;
             }
             else if (Reader.GetAsyncReaderStatus() == ReaderStatus.Closed)

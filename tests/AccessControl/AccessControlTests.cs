@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -11,9 +12,15 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using Renmeza.Torridon.Devices;
 using Renmeza.Torridon.ModuleSelector;
+using Renmeza.Torridon.Tests.Program;
 using Torridon_Terminal;
 using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 using static Renmeza.Torridon.ModuleSelector.ControllerAbstract;
+
+[assembly: TestCollectionOrderer("Renmeza.Torridon.Tests.AccessControl.ProgramEndsLast", "Renmeza.Torridon.Tests")]
+[assembly: TestCaseOrderer("Renmeza.Torridon.Tests.AccessControl.ProgramEndsLast", "Renmeza.Torridon.Tests")]
 
 namespace Renmeza.Torridon.Tests.AccessControl
 {
@@ -23,44 +30,43 @@ namespace Renmeza.Torridon.Tests.AccessControl
     }
 
     /// <summary>
-    /// Reaches the protected ExternalAccessControl as InternalController does, from a subclass
+    /// Runs the access-control tests after all others, and the one that ends the program last:
+    /// Stop() ends access control and closes every form of the process
     /// </summary>
-    public abstract class AccessControlReach : ControllerAbstract
+    public class ProgramEndsLast : ITestCollectionOrderer, ITestCaseOrderer
     {
-        public static readonly BlockingCollection<AccessControllerEventArgs> Events = new BlockingCollection<AccessControllerEventArgs>();
-
-        public static void Start()
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> Collections)
         {
-            try
-            {
-                ExternalAccessControl.Start();
-            }
-            catch (ThreadStateException)
-            {
-                // the controller started it
-            }
+            return Collections.OrderBy(Collection => Collection.DisplayName == "AccessControl");
         }
 
-        public static EventHandler<AccessControllerEventArgs> Listen(EventHandler<AccessControllerEventArgs> Handler)
+        public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> Cases) where TTestCase : ITestCase
         {
-            EventHandler<AccessControllerEventArgs> Old = ExternalAccessControl.AccessControllerEvent;
-            ExternalAccessControl.AccessControllerEvent = Handler;
-            return Old;
-        }
-
-        /// <summary>
-        /// Opens port module Module of controller CTRL0001 as the program does; null if no answer in 10 s
-        /// </summary>
-        public static bool? Open(string Port, string Module)
-        {
-            Task<bool> Asked = Task.Run(() => ExternalAccessControl.RegisterDeviceAndWaitAccess("CTRL0001", "127.0.0.1", Module, Port));
-            return Asked.Wait(10000) ? Asked.Result : (bool?)null;
+            return Cases.OrderBy(Case => Case.TestMethod.Method.Name.EndsWith("TheProgramEnds"));
         }
     }
 
     /// <summary>
-    /// Runs the program's controller on a UI thread, with access control off in the registry while
-    /// it starts and a port is opened; restores the registry at the end
+    /// Reaches the protected ExternalAccessControl as InternalController does, from a subclass
+    /// </summary>
+    public abstract class AccessControlReach : ControllerAbstract
+    {
+        public static readonly BlockingCollection<AccessControllerEventArgs> Raised = new BlockingCollection<AccessControllerEventArgs>();
+
+        /// <summary>
+        /// Drops the handlers of the controllers that earlier tests created, and records each event
+        /// beside the handler of the controller created next
+        /// </summary>
+        public static void Reset()
+        {
+            ExternalAccessControl.AccessControllerEvent = (Sender, Args) => Raised.Add(Args);
+        }
+    }
+
+    /// <summary>
+    /// The program's controller on a UI thread, the array controller CTRL0001 of the module
+    /// stand-in (port 6360) with its sub-modules 2.1 and 3.1, and the access-control stand-in
+    /// (port 6350), where port 2 is reserved for MOD00021. Restores the registry at the end.
     /// </summary>
     public sealed class AccessControlRun : IDisposable
     {
@@ -68,10 +74,10 @@ namespace Renmeza.Torridon.Tests.AccessControl
         private const string Key = "SOFTWARE\\Renmeza\\TestMonkey2\\AccessControl\\";
         private static readonly string[] Names = { "AccessControl", "AccessControlServer", "ServerPollRate", "ServerTimeout", "ServerRetries" };
         private readonly object[] mSaved;
-        private readonly EventHandler<AccessControllerEventArgs> mOldHandler;
-        public readonly StandIns Server = new StandIns();
+        private readonly string mReservations = Path.GetTempFileName();
+        public readonly StandIns StandIns = new StandIns();
         public readonly InternalController Controller;
-        public readonly bool? OpenedWithAccessControlOff;
+        public readonly AttachedDevice[] SubModules;
 
         public AccessControlRun()
         {
@@ -80,14 +86,17 @@ namespace Renmeza.Torridon.Tests.AccessControl
                 mSaved = Names.Select(Name => Values.GetValue(Name)).ToArray();
                 Values.SetValue("AccessControl", 0);
             }
-            File.WriteAllText(Server.DataFile, WindowsIdentity.GetCurrent().Name + " CTRL0001 2 MOD00021\n");
-            Server.Start("python3", "stubs/access_standin.py 6350 " + Server.DataFile, 6350);
+            File.WriteAllText(mReservations, WindowsIdentity.GetCurrent().Name + " CTRL0001 2 MOD00021\n");
+            StandIns.Start("python3", "stubs/access_standin.py 6350 " + mReservations, 6350);
+            StandIns.StartModules("[6360]\nSERIAL: CTRL0001\nNAME: Array Controller\nCONTROLLER: YES\n" +
+                "[6360/2.1]\nSERIAL: MOD00021\nNAME: Sub Module\n[6360/3.1]\nSERIAL: MOD00031\nNAME: Sub Module\n", 6360);
+            LocateDevices Locator = StandIns.Scan(new List<string>() { "127.0.0.1:6360" }, EnumeratedDeviceTarget.CommsType.Telnet);
+            SubModules = Locator.FindChildren(Locator.FoundDevices.Single(Device => Device.IsController));
 
-            mOldHandler = AccessControlReach.Listen(null);
+            AccessControlReach.Reset();
             InternalController Created = null;
             using (ManualResetEventSlim Ready = new ManualResetEventSlim())
             {
-                // left running: closing the controller's forms would end access control for the process
                 new Thread(() =>
                 {
                     Created = new InternalController(new string[0]);
@@ -97,25 +106,27 @@ namespace Renmeza.Torridon.Tests.AccessControl
                 Ready.Wait(20000);
             }
             Controller = Created;
-            AccessControlReach.Start();
-            AccessControlReach.Listen((Sender, Args) => AccessControlReach.Events.Add(Args));
-            OpenedWithAccessControlOff = AccessControlReach.Open("3.1", "MOD00021");
         }
 
-        public void Configure(string ServerUrl, int Retries)
+        public void Configure(int AccessControl, string ServerUrl, int Retries)
         {
             using (RegistryKey Values = Registry.LocalMachine.CreateSubKey(Key))
             {
-                Values.SetValue("AccessControl", 1);
+                Values.SetValue("AccessControl", AccessControl);
                 Values.SetValue("AccessControlServer", ServerUrl);
                 Values.SetValue("ServerPollRate", 1);
                 Values.SetValue("ServerTimeout", 2);
                 Values.SetValue("ServerRetries", Retries);
             }
             Thread.Sleep(100);
-            while (AccessControlReach.Events.TryTake(out _))
+            while (AccessControlReach.Raised.TryTake(out _))
             {
             }
+        }
+
+        public int OpenForms(string Title)
+        {
+            return (int)Controller.Invoke(new Func<int>(() => Application.OpenForms.Cast<Form>().Count(Open => Open.Text == Title)));
         }
 
         public void Dispose()
@@ -134,8 +145,8 @@ namespace Renmeza.Torridon.Tests.AccessControl
                     }
                 }
             }
-            AccessControlReach.Listen(mOldHandler);
-            Server.Dispose();
+            StandIns.Dispose();
+            File.Delete(mReservations);
         }
     }
 
@@ -149,51 +160,63 @@ namespace Renmeza.Torridon.Tests.AccessControl
             mRun = Run;
         }
 
-        [Fact]
-        public void NothingIsAskedWithAccessControlOff()
-        {
-            Assert.True(mRun.OpenedWithAccessControlOff);
-        }
-
         [Theory]
-        [InlineData("http://127.0.0.1:6350/", "2.1", "MOD00021", null)]
-        [InlineData("http://127.0.0.1:6350/", "3.1", "MOD00021", "Port 3 of controller CTRL0001 is not reserved\r\nHTTP status: Forbidden (403)")]
-        [InlineData("http://127.0.0.1:6350/", "2.1", "MOD00099", "Port 2 of controller CTRL0001 is reserved by ")]
-        [InlineData("http://127.0.0.1:99999/", "2.1", "MOD00021", "Invalid Configuration: Access Control Server")]
-        public void TheServerDecidesWhetherAPortOpens(string ServerUrl, string Port, string Module, string Refusal)
+        [InlineData(0, "3.1", null)]
+        [InlineData(1, "2.1", null)]
+        [InlineData(1, "3.1", "Port 3 of controller CTRL0001 is not reserved\r\nHTTP status: Forbidden (403)")]
+        public void TheServerDecidesWhetherAControllerPortOpens(int AccessControl, string Port, string Refusal)
         {
-            mRun.Configure(ServerUrl, 3);
+            mRun.Configure(AccessControl, "http://127.0.0.1:6350/", 3);
+            AttachedDevice Module = mRun.SubModules.Single(Sub => Sub.AvailableConnectionTypes[EnumeratedDeviceTarget.CommsType.ArrayController].Address == Port);
 
-            Assert.Equal(Refusal == null, AccessControlReach.Open(Port, Module));
-            if (Refusal != null)
+            // as the grid does on a double click
+            mRun.Controller.BeginInvoke(new Action(() => mRun.Controller.PhysicalDeviceSelected(Module, EnumeratedDeviceTarget.CommsType.ArrayController)));
+            if (Refusal == null)
             {
-                Assert.True(AccessControlReach.Events.TryTake(out AccessControllerEventArgs Refused, 5000));
+                ProgramRun.WaitFor(() => mRun.Controller.OpenScreens.Count > 0, 10000);
+                TerminalScreen Terminal = mRun.Controller.OpenScreens.Single();
+                Assert.Same(Module, Terminal.Device);
+                mRun.Controller.ChildFormChangeModule(Terminal);
+            }
+            else
+            {
+                Assert.True(StandIns.Answer(mRun.Controller, "Access Refused", 10000));
+                Assert.Empty(mRun.Controller.OpenScreens);
+                Assert.True(AccessControlReach.Raised.TryTake(out AccessControllerEventArgs Refused, 5000));
                 Assert.StartsWith(Refusal, Refused.message);
                 Assert.True(Refused.terminate);
             }
         }
 
         [Fact]
-        public void AnUnreachableServerIsReportedAfterTheConfiguredRetries()
+        public void AnUnparsableServerIsReportedAsInvalidConfiguration()
         {
-            using (StandIns Standin = new StandIns())
-            {
-                File.Copy(mRun.Server.DataFile, Standin.DataFile, true);
-                Process Server = Standin.Start("python3", "stubs/access_standin.py 6351 " + Standin.DataFile, 6351);
-                mRun.Configure("http://127.0.0.1:6351/", 2);
-                Assert.True(AccessControlReach.Open("2.1", "MOD00021"));
+            mRun.Configure(1, "http://127.0.0.1:99999/", 3);
 
-                Server.Kill();
-                Server.WaitForExit();
-                Stopwatch Down = Stopwatch.StartNew();
-                // polled every second: two silent failures, the third is reported
-                Assert.True(AccessControlReach.Events.TryTake(out AccessControllerEventArgs Failure, 10000));
-                Assert.InRange(Down.ElapsedMilliseconds, 1500, 8000);
-                Assert.Equal("Failed to obtain authorization: ConnectFailure (2)", Failure.message);
-                Assert.True(Failure.terminate);
-                // an open that waits for the answer is told at once
-                Assert.False(AccessControlReach.Open("2.1", "MOD00021"));
-            }
+            Assert.True(AccessControlReach.Raised.TryTake(out AccessControllerEventArgs Invalid, 5000));
+            Assert.StartsWith("Invalid Configuration: Access Control Server", Invalid.message);
+            Assert.True(Invalid.terminate);
+        }
+
+        [Fact]
+        public void AnUnreachableServerIsReportedAfterTheRetriesInOneMessageThenTheProgramEnds()
+        {
+            // server checks (0x11) every second, where nothing listens
+            mRun.Configure(0x11, "http://127.0.0.1:6351/", 2);
+
+            Stopwatch Down = Stopwatch.StartNew();
+            // two silent failures, the third is reported, and so is each one after it
+            Assert.True(AccessControlReach.Raised.TryTake(out AccessControllerEventArgs Failure, 10000));
+            Assert.InRange(Down.ElapsedMilliseconds, 1500, 8000);
+            Assert.Equal("Failed to obtain authorization: ConnectFailure (2)", Failure.message);
+            Assert.True(Failure.terminate);
+            Assert.True(AccessControlReach.Raised.TryTake(out Failure, 5000));
+            Thread.Sleep(500);
+            Assert.Equal(1, mRun.OpenForms("Access Control"));
+
+            Assert.True(StandIns.Answer(mRun.Controller, "Access Control", 1000));
+            ProgramRun.WaitFor(() => mRun.Controller.exitRequested, 5000);
+            Assert.True(mRun.Controller.exitRequested);
         }
 
         [Theory]

@@ -2,13 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using Microsoft.Win32;
 using Renmeza.Torridon.Devices;
 using Xunit;
 
 namespace Renmeza.Torridon.Tests
 {
     /// <summary>
-    /// LocateDevices against the module stand-in on ports 6101-6110 and the serial line /dev/ttyS101
+    /// LocateDevices against the module stand-in on ports 6101-6112 and the serial lines /dev/ttyS101,
+    /// /dev/ttyS102 and /dev/ttyUSB93
     /// </summary>
     public class LocateDevicesTests : IDisposable
     {
@@ -96,6 +98,30 @@ namespace Renmeza.Torridon.Tests
             Assert.Equal(DeviceModes.BootLoad, Device.DeviceMode);
             Assert.True(Device.HasCompleteInformation);
             Assert.Equal(new List<string>() { "new 10101", "changed 10101" }, mEvents.FindAll(Event => Event.EndsWith("10101")));
+        }
+
+        [Fact]
+        public void PortsAreUsbOrSerialByTheDriverInTheWindowsSerialDeviceMap()
+        {
+            mStandIns.StartModules("[6111]\nSERIAL: 10111\nNAME: Usb Module\n[6112]\nSERIAL: 10112\nNAME: Serial Module\n", 6111);
+            mStandIns.StartSerialLine("/dev/ttyS102", 6111);
+            mStandIns.StartSerialLine("/dev/ttyUSB93", 6112);
+            try
+            {
+                using (RegistryKey Map = Registry.LocalMachine.CreateSubKey("HARDWARE\\DEVICEMAP\\SERIALCOMM"))
+                {
+                    Map.SetValue("\\Device\\VCP0", "/dev/ttyS102");
+                    Map.SetValue("\\Device\\Serial0", "/dev/ttyUSB93");
+                }
+                Scan(EnumeratedDeviceTarget.CommsType.Usb, EnumeratedDeviceTarget.CommsType.Serial);
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree("HARDWARE\\DEVICEMAP\\SERIALCOMM", false);
+            }
+
+            Assert.Equal("/dev/ttyS102", Found("10111").AvailableConnectionTypes[EnumeratedDeviceTarget.CommsType.Usb].SerialPort);
+            Assert.Equal("/dev/ttyUSB93", Found("10112").AvailableConnectionTypes[EnumeratedDeviceTarget.CommsType.Serial].SerialPort);
         }
 
         [Fact]

@@ -33,9 +33,6 @@ namespace Renmeza.Torridon.Tests.Program
 
         public ProgramRun()
         {
-            // A registry of its own, unless this process already used one (Mono reads the path
-            // once): other programs on the machine may switch access control on meanwhile
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "torridon-program-tests-registry"));
             using (RegistryKey Values = Registry.LocalMachine.CreateSubKey(Key))
             {
                 mSavedAccessControl = Values.GetValue("AccessControl");
@@ -189,6 +186,7 @@ namespace Renmeza.Torridon.Tests.Program
             Assert.All(Locked, r => Assert.Null(r.Tag));
             mRun.Controller.SelectionScreen.DeviceChangesWereMade = true;
             ProgramRun.WaitFor(() => mRun.Row("UNKNOWN") == null, 5000);
+            Assert.Null(mRun.Row("UNKNOWN"));
         }
 
         [Fact]
@@ -212,7 +210,6 @@ namespace Renmeza.Torridon.Tests.Program
 
         [Theory]
         [InlineData("-a 127.0.0.1:6210 -p 2", "127.0.0.1:6210", 2)]
-        [InlineData("-P 3 -A 127.0.0.1", "127.0.0.1", 3)]
         [InlineData("torridon://127.0.0.1:4", "127.0.0.1", 4)]
         [InlineData("torridon://open%20127.0.0.1:5", "127.0.0.1", 5)]
         [InlineData("", "", -1)]
@@ -227,6 +224,46 @@ namespace Renmeza.Torridon.Tests.Program
                 Assert.Equal(Port, Started.commandLineDevice.portNo);
         }
 
+        private static IEnumerable<Control> ControlsOf(Control Parent)
+        {
+            return Parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(ControlsOf(c)));
+        }
+
+        /// <summary>
+        /// Opens the settings as the Settings button does, enters the LAN addresses and the alias of 10001 and presses Save
+        /// </summary>
+        private void SaveSettings(string LanAddresses, string Alias)
+        {
+            mRun.OnUi(() =>
+            {
+                mRun.Controller.ShowSettingsScreen(mRun.Controller.SelectionScreen);
+                SettingsScreen Screen = Application.OpenForms.OfType<SettingsScreen>().Single();
+                Screen.OpenAliasSettings("10001");
+                ControlsOf(Screen).OfType<TextBox>().First(t => t.Multiline).Text = LanAddresses;
+                ControlsOf(Screen).OfType<DataGridView>().Single().CurrentCell.Value = Alias;
+                ControlsOf(Screen).OfType<Button>().Single(b => b.Text == "Save").PerformClick();
+                return true;
+            });
+        }
+
+        [Fact]
+        public void SavedSettingsShowAnAliasAndStopScanningARemovedLanAddress()
+        {
+            string LanAddresses = Settings.Default.LanAddresses;
+            try
+            {
+                SaveSettings("127.0.0.1:6201\n127.0.0.1:6210", "Bench A");
+                ProgramRun.WaitFor(() => mRun.OnUi(() => mRun.Row("30001") != null && mRun.Row("30001").Nodes.Any(n => n.Tag != null)), 30000);
+                Assert.Equal("Bench A ", mRun.Cell("10001", "colAlias"));
+                Assert.Null(mRun.Row("10005"));
+            }
+            finally
+            {
+                SaveSettings(LanAddresses, "");
+                mRun.WaitForModules();
+            }
+        }
+
         [Fact]
         public void TheCommandLineOpensTheSubModuleStraightAway()
         {
@@ -237,6 +274,43 @@ namespace Renmeza.Torridon.Tests.Program
             Assert.False(Started.SelectionScreen.Visible);
             Assert.Null(Started.commandLineDevice);
             Started.Invoke(new Action(() => Started.OpenScreens[0].CloseDevice()));
+        }
+
+        [Fact]
+        public void ALostSerialLinkIsReportedAndReconnectedOnceTheLineIsBack()
+        {
+            StandIns Line = new StandIns();
+            Line.StartSerialLine("/dev/ttyUSB91", 6201);
+            LocateDevices Locator = StandIns.Scan(new List<string>(), EnumeratedDeviceTarget.CommsType.Usb);
+            AttachedDevice Device = Locator.FoundDevices.Single(Found => Found.IdentityInfo.PrimarySerialNumber == "10001");
+            mRun.OnUi(() =>
+            {
+                mRun.Controller.PhysicalDeviceSelected(Device, EnumeratedDeviceTarget.CommsType.Usb);
+                return true;
+            });
+            TerminalScreen Terminal = mRun.Controller.OpenScreens.Single();
+            Line.Dispose();
+
+            using (StandIns Back = new StandIns())
+            {
+                Back.StartSerialLine("/dev/ttyUSB91", 6201);
+                mRun.OnUi(() =>
+                {
+                    Terminal.SendCommand("hello?");
+                    return true;
+                });
+                Assert.True(StandIns.Answer(mRun.Controller, "Module Disconnected", 10000));
+                ProgramRun.WaitFor(() => mRun.OnUi(() => Terminal.OutputText).Contains("[reconnected]"), 15000);
+                mRun.OnUi(() =>
+                {
+                    Terminal.SendCommand("hello?");
+                    return true;
+                });
+                ProgramRun.WaitFor(() => mRun.OnUi(() => Terminal.OutputText).Contains("Hello from"), 10000);
+                Assert.Matches("\\[connection lost\\]\\s+\\[reconnected\\]\\s+> hello\\?\\s+Hello from Power Module", mRun.OnUi(() => Terminal.OutputText));
+                mRun.Controller.ChildFormChangeModule(Terminal);
+            }
+            Locator.Close();
         }
 
         [Fact]

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
+using Renmeza.Torridon.Devices;
 using Renmeza.Torridon.Terminal;
+using Torridon_Terminal;
 using Xunit;
 
 namespace Renmeza.Torridon.Tests
@@ -68,25 +71,30 @@ namespace Renmeza.Torridon.Tests
         }
 
         [Fact]
-        public void SerialModuleSwitchesToBootMode()
+        public void BootModeGoesThroughTheSerialLinkButNotTelnet()
         {
-            UsartComms Comms = new UsartComms("/dev/ttyUSB90", false, 2000);
-            Assert.True(Comms.OpenPort());
+            LocateDevices Locator = StandIns.Scan(new List<string>() { "127.0.0.1:6002" }, EnumeratedDeviceTarget.CommsType.Usb, EnumeratedDeviceTarget.CommsType.Telnet);
+            AttachedDevice Device = Locator.FoundDevices.Single(Found => Found.IdentityInfo.PrimarySerialNumber == "10001");
+            InternalController Controller = new InternalController(new string[0]);
 
-            Assert.True(Comms.SetToBootloaderMode());
-            Assert.Contains("MODE: BOOT", Comms.RunCommand("ident?").TerminalResponse);
-            Comms.Close();
+            Assert.True(Device.ChangeConnectionType(EnumeratedDeviceTarget.CommsType.Telnet));
+            Assert.Equal("\t* 10001 did not switch to boot mode", Controller.SwitchToBootMode(new List<AttachedDevice>() { Device }));
+            Assert.True(Device.ChangeConnectionType(EnumeratedDeviceTarget.CommsType.Usb));
+            Assert.Null(Controller.SwitchToBootMode(new List<AttachedDevice>() { Device }));
+            Assert.True(Device.OpenConnection());
+            Assert.Contains("MODE: BOOT", Device.ExecuteTerminalCommand("ident?").TerminalResponse);
+            Device.CloseConnection();
+            Locator.Close();
         }
 
         [Fact]
-        public void TelnetLinkRunsCommandsButNoBootMode()
+        public void TelnetLinkOpensChecksRunsAndCloses()
         {
             TelnetComms Comms = new TelnetComms("127.0.0.1", 6002, 2000);
 
             Assert.True(Comms.OpenPort());
             Assert.True(Comms.CheckComms());
             Assert.Equal(4, Comms.RunCommand("ident?").TerminalResponse.Count);
-            Assert.False(Comms.SetToBootloaderMode());
             Comms.Close();
             Assert.False(Comms.IsPortOpen);
         }

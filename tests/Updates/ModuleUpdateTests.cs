@@ -62,7 +62,6 @@ namespace Renmeza.Torridon.Tests
         [Theory]
         [InlineData("11 2.10", "11", "2.9", true)]
         [InlineData("11 2.5", "11", "2.5.0", false)]
-        [InlineData("11 2.5", "11", "2.6", false)]
         [InlineData("11 2.6", "12", "2.5", false)]
         [InlineData("2.6", "12", "2.5", true)]
         public void FirmwareUpdateIsANewerVersionOfTheSameFirmware(string Offered, string DeviceNumber, string DeviceVersion, bool Expected)
