@@ -192,11 +192,12 @@ namespace Renmeza.Torridon.Tests.Program
         [Fact]
         public void ExpandingAControllerIsKeptWhenTheGridIsRebuilt()
         {
-            TreeGridNode Controller = mRun.Row("30001");
-            mRun.OnUi(() =>
+            // found and expanded in one step, as a late scan result may rebuild the grid
+            TreeGridNode Controller = mRun.OnUi(() =>
             {
-                mRun.Grid.ToggleNode(Controller);
-                return true;
+                TreeGridNode Row = mRun.Row("30001");
+                mRun.Grid.ToggleNode(Row);
+                return Row;
             });
             Assert.NotNull(mRun.Row("20001"));
             Assert.Equal("2.1", mRun.Cell("20001", "colEnclosurePosition"));
