@@ -15,7 +15,8 @@ using Renmeza.Torridon.Devices;
 namespace Renmeza.Torridon.Tests
 {
     /// <summary>
-    /// Starts the stand-ins of stubs/ for a test and stops them on Dispose
+    /// Starts the stand-ins of stubs/ for a test and stops them on Dispose; its static helpers scan
+    /// with a locator of their own and answer the program's message boxes
     /// </summary>
     public sealed class StandIns : IDisposable
     {
