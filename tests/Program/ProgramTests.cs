@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
@@ -312,6 +314,48 @@ namespace Renmeza.Torridon.Tests.Program
                 mRun.Controller.ChildFormChangeModule(Terminal);
             }
             Locator.Close();
+        }
+
+        [Fact]
+        public void ShowingLanPicsNamesTheModuleWithoutOneAndHidingGoesToTheModuleShown()
+        {
+            using (StandIns WithPic = new StandIns())
+            using (StandIns WithoutPic = new StandIns())
+            {
+                WithPic.StartModules("[6221]\nSERIAL: 10011\nNAME: Power Module\nMODE: RUN\nLANPIC: YES\n", 6221);
+                WithoutPic.StartModules("[6222]\nSERIAL: 10012\nNAME: Power Module\nMODE: RUN\n", 6222);
+                LocateDevices Locator = StandIns.Scan(new List<string>() { "127.0.0.1:6221", "127.0.0.1:6222" }, EnumeratedDeviceTarget.CommsType.Telnet);
+                InternalController Controller = mRun.OnUi(() => new InternalController(new string[0]));
+
+                Assert.Equal("\t* 10012 does not have a separate LAN Pic", Controller.SearchForLanPic(Locator.FoundDevices));
+
+                // with the shown module's link gone, hiding its LAN PIC fails and says so
+                WithPic.Dispose();
+                IAsyncResult Hiding = mRun.Controller.BeginInvoke(new Action(Controller.HideVisibleLanPics));
+                Assert.True(StandIns.Answer(mRun.Controller, "Failed to hide PICs", 10000));
+                mRun.Controller.EndInvoke(Hiding);
+                Locator.Close();
+            }
+        }
+
+        [Fact]
+        public void TheUpdaterButtonStartsTheUpdaterFromTheProgramsFolder()
+        {
+            // under the test host, the program's folder is the host's, not the tests'
+            string Updater = Path.Combine(Application.StartupPath, "Torridon Updater.exe");
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Torridon Updater.exe"), Updater, true);
+            try
+            {
+                mRun.Controller.BeginInvoke(new Action(mRun.Controller.OpenUpdater));
+                Process Started = null;
+                ProgramRun.WaitFor(() => (Started = Process.GetProcessesByName("mono-sgen").FirstOrDefault(Running => File.ReadAllText("/proc/" + Running.Id + "/cmdline").Contains(Updater))) != null, 10000);
+                Assert.NotNull(Started);
+                Started.Kill();
+            }
+            finally
+            {
+                File.Delete(Updater);
+            }
         }
 
         [Fact]
