@@ -8,9 +8,11 @@ plain files under DATADIR (default: web/ beside this file), re-read at every req
       a page whose first <section> holds DATADIR/products/<product>.txt ('#' lines dropped);
       an unknown product gives a page without VER:
   any other path
-      the file DATADIR/<path> (e.g. software_update/terminal/current_version.txt), else 404
+      the file DATADIR/<path> (e.g. software_update/terminal/current_version.txt), else 404;
+      304 with no body when If-Modified-Since is not older than the file
 Usage: web_standin.py PORT [DATADIR]
 """
+import email.utils
 import os
 import sys
 import urllib.parse
@@ -36,11 +38,14 @@ class Handler(BaseHTTPRequestHandler):
             self.answer(200, ("<html><body><h1>Firmware search</h1>\n" + section + "\n</body></html>\n").encode(), "text/html")
             return
         found = os.path.normpath(os.path.join(DATA, path.lstrip("/")))
-        if found.startswith(DATA + os.sep) and os.path.isfile(found):
+        since = self.headers.get("If-Modified-Since")
+        if not (found.startswith(DATA + os.sep) and os.path.isfile(found)):
+            self.answer(404, b"Not Found\n", "text/plain")
+        elif since and os.path.getmtime(found) <= email.utils.parsedate_to_datetime(since).timestamp():
+            self.answer(304, b"", "application/octet-stream")
+        else:
             with open(found, "rb") as data:
                 self.answer(200, data.read(), "application/octet-stream")
-        else:
-            self.answer(404, b"Not Found\n", "text/plain")
 
     def answer(self, code, body, kind):
         self.send_response(code)

@@ -137,11 +137,11 @@ namespace Renmeza.Torridon.Tests
         }
 
         /// <summary>
-        /// A TCP peer on a free port of 127.0.0.1 that echoes each line and answers it with Reply(line)
+        /// A TCP peer on a free port of 127.0.0.1 (or Address) that echoes each line and answers it with Reply(line)
         /// </summary>
-        public static int StartPeer(Func<string, string> Reply)
+        public static int StartPeer(Func<string, string> Reply, IPAddress Address = null)
         {
-            TcpListener Listener = new TcpListener(IPAddress.Loopback, 0);
+            TcpListener Listener = new TcpListener(Address ?? IPAddress.Loopback, 0);
             Listener.Start();
             new Thread(() =>
             {

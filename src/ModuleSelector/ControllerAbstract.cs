@@ -372,7 +372,7 @@ namespace Renmeza.Torridon.ModuleSelector
                         }
                         else
                         {
-                            // Enabled but no parsable server URL: no request is sent, access stays
+                            // Enabled but no absolute server URL: no request is sent, access stays
                             // false, and the bad-configuration handler sets terminate.
                             accessControllerEventArgs = new AccessControllerEventArgs( accessControlServerURL, userName, "", "", true );
                             eventFunction = new EventFunction( RaiseControlServerBadConfigurationEvent );
@@ -655,11 +655,13 @@ namespace Renmeza.Torridon.ModuleSelector
                             accessControlServerPollMaxRetries = int.Parse( root.GetValue( "ServerRetries", 3 ).ToString() );
 
                         }
+                        root.Close();
                     }
                     else
                     {
                         accessControlRequired = false;
                     }
+                    hklm.Close();
                 }
                 catch(Exception ex)
                 {
@@ -691,6 +693,7 @@ namespace Renmeza.Torridon.ModuleSelector
                         // explanation for not being able to comply with the request
                         string respString = new StreamReader( ea.webException.Response.GetResponseStream() ).ReadToEnd();
                         ea.message = respString + "\r\nHTTP status: " + webResponse.StatusDescription + " (" + (int)webResponse.StatusCode + ")";
+                        webResponse.Close();
                     }
                     else
                     {
@@ -760,13 +763,13 @@ namespace Renmeza.Torridon.ModuleSelector
             #endregion
             #region Status Checking
             /// <summary>
-            /// RelativeOrAbsolute means almost any non-null string parses, including "". A null URL
-            /// fails, and access then falls into the bad-configuration path.
+            /// Only an absolute URL is a server. An empty, relative or null URL fails, and access
+            /// then falls into the bad-configuration path.
             /// </summary>
             private static bool IsAccessControlServerSpecified()
             {
 
-                return Uri.TryCreate( accessControlServerURL, UriKind.RelativeOrAbsolute, out accessControlServerURI );
+                return Uri.TryCreate( accessControlServerURL, UriKind.Absolute, out accessControlServerURI );
             }
             // 'Plublic static functions are needed so they can be called accross class instances.
             public static bool isAccessControlEnabled()
@@ -1104,10 +1107,13 @@ namespace Renmeza.Torridon.ModuleSelector
             {
                 // Devices already on the visible list are skipped, so a repeated scan does not
                 // reset them again.
-                if (mDevicesWithVisibleLanPics.Contains(Device))
+                lock (ListLock)
                 {
-                    /*It's on the list, don't bother*/
-                    return;
+                    if (mDevicesWithVisibleLanPics.Contains(Device))
+                    {
+                        /*It's on the list, don't bother*/
+                        return;
+                    }
                 }
 
                 if (!Device.OpenConnection())

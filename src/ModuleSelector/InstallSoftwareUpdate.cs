@@ -184,6 +184,7 @@ namespace Renmeza.Torridon.ModuleSelector
                 {
                     ProgressForm.Close();
                     FailAction("An error occurred during download of the setup file");
+                    return;
                 }
             }
             else
@@ -210,6 +211,7 @@ namespace Renmeza.Torridon.ModuleSelector
                 {
                     ProgressForm.Close();
                     FailAction("An error occurred during download of the Installer file");
+                    return;
                 }
             }
             Progress.UpdatePath = Path.Combine(DownloadPath, ExtraFile);

@@ -24,6 +24,7 @@ namespace Renmeza.Torridon.ModuleSelector
         private bool mShowUpdatesColumn;
         private bool mIgnoreListEvents;
         private bool mFavouriteNodeUpdating;
+        private bool mRefreshingGrid;
 
         private int mFavoutiteColumn;
         private int mUpdateColumn;
@@ -129,6 +130,8 @@ namespace Renmeza.Torridon.ModuleSelector
                     MessageBox.Show("Failed to Display Favourite Module " + FavouriteDevice.IdentityInfo.PrimarySerialNumber + ":\n" + e.Message, "Error in Display", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
             }
+            // Favourites refreshed in this loop keep the selection recorded above.
+            mRefreshingGrid = true;
             for (int DeviceCounter = 0; DeviceCounter < mAttachedDeviceList.Length; DeviceCounter++)
 			{
                 AttachedDevice DeviceToDisplay = mAttachedDeviceList[DeviceCounter];
@@ -176,6 +179,7 @@ namespace Renmeza.Torridon.ModuleSelector
                     MessageBox.Show("Failed to Display Module " + DeviceToDisplay.IdentityInfo.PrimarySerialNumber + ":\n" + e.Message, "Error in Display", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
 			}
+            mRefreshingGrid = false;
             for (int LockedDeviceCounter = 0; LockedDeviceCounter < mLockedUsbDevices; LockedDeviceCounter++)
             {
                 CreateLockedDeviceRow("USB");
@@ -195,6 +199,11 @@ namespace Renmeza.Torridon.ModuleSelector
         internal void RefreshDeviceDisplay(Renmeza.Torridon.Devices.AttachedDevice Device, AttachedDevice[] ChildDevices)
         {
             bool setFavouriteProperty = true;
+            // The rows are rebuilt below, so the selection they get back is the one they have now.
+            if (!mRefreshingGrid)
+            {
+                RecordListState();
+            }
             // Can return several rows, because a favourite enclosure member is shown both as a
             // favourite and inside its enclosure.
             List<TreeGridNode> mDeviceRows = RowsForDevice(Device);
@@ -501,7 +510,7 @@ namespace Renmeza.Torridon.ModuleSelector
                 EnclosureSerial = "UNKNOWN";
             }
             myNode.Cells[mPrimarySerialColumn].Value = EnclosureSerial;
-            if (mFavouriteDevices.ContainsKey(Device.IdentityInfo.PrimarySerialNumber))
+            if (mFavouriteDevices.ContainsKey(EnclosureSerial))
             {
                 myNode.Cells[mFavoutiteColumn].Value = Resources.Favourite;
                 myNode.Cells[mFavoutiteColumn].ToolTipText = FAVOURITE_TIP;

@@ -41,13 +41,13 @@ namespace Renmeza.Torridon.ModuleSelector
                 Button confirmation = new Button() { Text = "Ok", Left = 35, Width = 100, Top = 100 };
                 Button cancelation = new Button() { Text = "Cancel", Left = 135, Width = 100, Top = 100 };
                 // Ok closes the dialog only when exactly 8 characters were entered. Otherwise it
-                // stays open, with retVal already set to 1.
+                // stays open, and retVal is set to 1 only for an accepted ID.
                 confirmation.Click += (sender, e) => 
                 {
-                    retVal = 1;
                     id = inputBox.Text;
                     if (id.Length == 8)
                     {
+                        retVal = 1;
                         prompt.Close();
                     }
                 };
@@ -65,7 +65,7 @@ namespace Renmeza.Torridon.ModuleSelector
                 prompt.StartPosition = FormStartPosition.CenterParent;
 
                 prompt.ShowDialog();
-               
+                prompt.Dispose();
 
                 return retVal;
             }

@@ -178,7 +178,8 @@ namespace Renmeza.Torridon.ModuleSelector
                 if (httpRequest.Headers == null)
                     httpRequest.Headers = new WebHeaderCollection();
 
-                httpRequest.IfModifiedSince = DateTime.UtcNow.Subtract(new TimeSpan(100, 0, 0, 0, 0));
+                // A date no page predates, so the server never answers "not modified" without the page.
+                httpRequest.IfModifiedSince = DateTime.MinValue;
                 httpRequest.Method = "GET";
                 WebResponse response = httpRequest.GetResponse();
                 string responseStr = new StreamReader(response.GetResponseStream(), Encoding.UTF8).ReadToEnd();
@@ -190,7 +191,7 @@ namespace Renmeza.Torridon.ModuleSelector
                     responseStr = responseStr.Substring(versionTag);
                     versionTag = responseStr.ToUpper().IndexOf("</SECTION>");
                     responseStr = responseStr.Substring(0, versionTag);
-                    responseStr.Trim('\n');
+                    responseStr = responseStr.Trim('\n');
                     updateInfo = ModuleUpdatesHandler.CreateAndAddUpdate(responseStr, updateInfo);
                 }
                 else //no update information found
@@ -209,7 +210,7 @@ namespace Renmeza.Torridon.ModuleSelector
             catch (Exception e)
             {
                 ModuleUpdateInfo Update = new ModuleUpdateInfo();
-                Update.Error = "Not Found: No update information found";
+                Update.Error = "Error: " + e.Message;
                 try
                 {
                     foreach (DeviceIdentity ids in mDevicesBeingLookedfor[ppn])

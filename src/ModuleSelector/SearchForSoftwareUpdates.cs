@@ -123,11 +123,13 @@ namespace Renmeza.Torridon.ModuleSelector
                 if (httpRequest.Headers == null)
                     httpRequest.Headers = new WebHeaderCollection();
 
-                httpRequest.IfModifiedSince = DateTime.UtcNow.Subtract(new TimeSpan(100, 0, 0, 0, 0));
+                // A date no file predates, so the server never answers "not modified" without the version.
+                httpRequest.IfModifiedSince = DateTime.MinValue;
                 httpRequest.Method = "GET";
             
                 WebResponse response = httpRequest.GetResponse();
                 string responseStr = new StreamReader(response.GetResponseStream(), System.Text.Encoding.UTF8).ReadToEnd();
+                response.Close();
                 Trace.TraceInformation("AvailableUpdates.StartUpdateScan: Update web request returned");
                 returnInfo = checker.CreateUpdate(responseStr);
                 if(!checker.IsValidUpdate(returnInfo) && returnInfo.Error == null)

@@ -36,7 +36,7 @@ namespace Renmeza.Torridon.Terminal
 
             // Anything that does not parse as an IP address goes to DNS and the first address
             // returned is used. If nothing resolves, mIpAddr stays null and the failure only shows
-            // up when OpenPort builds the endpoint.
+            // up when OpenPort opens the socket.
             if (!IPAddress.TryParse(Target, out mIpAddr))
             {
                 IPAddress[] IpAddrs = Dns.GetHostAddresses(Target);
@@ -337,10 +337,8 @@ namespace Renmeza.Torridon.Terminal
                                         EndOfMessage = true;
                                         String cpyStr;
 
-                                        // This cuts at one character before the '>'. If the '>' is
-                                        // at index 0, the length becomes -1 and Substring throws,
-                                        // which lands in the catch-all and reports "NO RESPONSE".
-                                        cpyStr = UartDump.Substring(0, LineEndPos - 1);
+                                        // Everything before the '>' is the last reply text.
+                                        cpyStr = UartDump.Substring(0, LineEndPos);
                                         cpyStr = cpyStr.Trim().Trim('\r', '\n');
                                         UartDump = "";
 
@@ -455,11 +453,10 @@ namespace Renmeza.Torridon.Terminal
                         mSocket = null;
                     }
 
-                    mSocket = new Socket (AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                    mSocket = new Socket (mIpAddr.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
 					mEndPoint = new IPEndPoint(mIpAddr, mPort);
-					// The connect attempt waits at most 6 s. If it times out, the method still
-					// returns true with no stream, so callers should check IsPortOpen or
-					// LastErrors.
+					// The connect attempt waits at most 6 s. If it times out, the method returns
+					// false with no stream.
 					if (mSocket.BeginConnect (mEndPoint, null, null).AsyncWaitHandle.WaitOne(6000, true))
 					{	
 						mTelnetPort = new NetworkStream (mSocket);
@@ -474,6 +471,7 @@ namespace Renmeza.Torridon.Terminal
 					else
 					{
 						mSocket.Close(); // Clean up if it hangs
+						returnOK = false;
 						mLastErrors.Add ("ERROR: Timed out while opening socket");
 					}
                 }

@@ -218,10 +218,8 @@ namespace Renmeza.Torridon.Terminal
                                         EndOfMessage = true;
                                         String cpyStr;
 
-                                        // This has the same cut as the Telnet version: a '>' at
-                                        // index 0 gives length -1 and throws, which ends up as "NO
-                                        // RESPONSE".
-                                        cpyStr = UartDump.Substring(0, LineEndPos - 1);
+                                        // Everything before the '>' is the last reply text.
+                                        cpyStr = UartDump.Substring(0, LineEndPos);
 
                                         cpyStr = cpyStr.Trim().Trim ('\r', '\n');
                                         UartDump = "";
@@ -596,7 +594,10 @@ namespace Renmeza.Torridon.Terminal
             }
             finally
             {
-                this.mSerialPort.DiscardInBuffer();
+                if (mSerialPort.IsOpen == true)
+                {
+                    this.mSerialPort.DiscardInBuffer();
+                }
             }
 
  

@@ -220,9 +220,10 @@ namespace Renmeza.Torridon.Tests.AccessControl
         }
 
         [Theory]
-        [InlineData("", "Ok", UserAccesControlState.UserIdSpecified, "ABCDEFGH", "Enter 8 Character Id:")]
-        [InlineData("BADID001", "Cancel", UserAccesControlState.UserIdCanceled, "BADID001", "User Id [BADID001] is Not Valid|Enter 8 Character Id:")]
-        public void TheUserIdPromptAnswersTheModule(string Refused, string Pressed, UserAccesControlState State, string Id, string Shown)
+        [InlineData("", "Ok", "ABCDEFGH", UserAccesControlState.UserIdSpecified, "ABCDEFGH", "Enter 8 Character Id:")]
+        [InlineData("BADID001", "Cancel", "ABCDEFGH", UserAccesControlState.UserIdCanceled, "BADID001", "User Id [BADID001] is Not Valid|Enter 8 Character Id:")]
+        [InlineData("", "Ok", "ABCD", UserAccesControlState.UserIdCanceled, "", "Enter 8 Character Id:")]
+        public void TheUserIdPromptAnswersTheModule(string Refused, string Pressed, string Typed, UserAccesControlState State, string Id, string Shown)
         {
             // the callback the controller gives the locator, called from a locator thread
             MethodInfo Callback = typeof(ControllerAbstract).GetMethod("UserAccesControlNeededCallback", BindingFlags.Instance | BindingFlags.NonPublic);
@@ -237,8 +238,11 @@ namespace Renmeza.Torridon.Tests.AccessControl
                     if (Prompt != null)
                     {
                         Labels = string.Join("|", Prompt.Controls.OfType<Label>().Select(Text => Text.Text));
-                        Prompt.Controls.OfType<TextBox>().Single().Text = "ABCDEFGH";
+                        Prompt.Controls.OfType<TextBox>().Single().Text = Typed;
                         Prompt.Controls.OfType<Button>().Single(Button => Button.Text == Pressed).PerformClick();
+                        // a prompt still open, as after an ID of the wrong length, is closed from its title bar
+                        if (Prompt.Visible)
+                            Prompt.Close();
                     }
                 }));
             }

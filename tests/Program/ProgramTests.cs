@@ -174,9 +174,17 @@ namespace Renmeza.Torridon.Tests.Program
             Assert.Same(Resources.Error, mRun.Cell("10005", "colUpdate"));
             Assert.Null(mRun.Cell("10001", "colUpdate"));
 
+            // redrawing the one row keeps the selection the user has made since the last full redraw
+            mRun.OnUi(() =>
+            {
+                mRun.Grid.ClearSelection();
+                mRun.Row("10005").Selected = true;
+                return true;
+            });
             mRun.Controller.SelectionScreen.DeviceUpdateWasFound("10001");
             ProgramRun.WaitFor(() => mRun.Cell("10001", "colUpdate") != null, 5000);
             Assert.Same(Resources.UpdateIcon, mRun.Cell("10001", "colUpdate"));
+            Assert.True(mRun.OnUi(() => mRun.Row("10005").Selected));
 
             List<TreeGridNode> Locked = mRun.OnUi(() =>
             {

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Renmeza.Torridon.Devices;
 using Renmeza.Torridon.Terminal;
@@ -110,6 +112,47 @@ namespace Renmeza.Torridon.Tests
             Assert.False(Reply.Success);
             Assert.False(Comms.CheckComms());
             Comms.Close();
+        }
+
+        [Theory]
+        [InlineData("127.0.0.1", "OK>", "OK")]
+        [InlineData("/dev/ttyUSB91", "OK>", "OK")]
+        [InlineData("127.0.0.1", ">", null)]
+        [InlineData("/dev/ttyUSB91", ">", null)]
+        public void TextRightBeforeThePromptIsTheLastReplyLine(string Link, string Reply, string Expected)
+        {
+            int Port = StandIns.StartPeer(Line => Reply);
+            if (Link.StartsWith("/dev/"))
+                mStandIns.StartSerialLine(Link, Port);
+            ITerminalComms Comms = Link.StartsWith("/dev/") ? (ITerminalComms)new UsartComms(Link, false, 2000) : new TelnetComms(Link, Port, 2000);
+            Assert.True(Comms.OpenPort());
+
+            AsyncResponseReader Reader = Comms.BeginTerminalCommand("conf user?", ReaderType.TerminalAscii, ReaderParseMode.Default);
+            Assert.Equal(Expected == null ? new string[0] : new[] { Expected }, ReadAll(Reader));
+            Assert.Null(Reader.Error);
+            Comms.Close();
+        }
+
+        [Fact]
+        public void TelnetOpensAnIpv6AddressAndFailsWhenTheConnectNeverCompletes()
+        {
+            TelnetComms Comms = new TelnetComms("::1", StandIns.StartPeer(Line => "OK\r\n>", IPAddress.IPv6Loopback), 2000);
+            Assert.True(Comms.OpenPort());
+            Assert.Equal(new[] { "OK" }, Comms.RunCommand("hello?").TerminalResponse);
+            Comms.Close();
+
+            // A listener whose one-place queue is taken never completes another connect
+            TcpListener Full = new TcpListener(IPAddress.Loopback, 0);
+            Full.Start(0);
+            int Port = ((IPEndPoint)Full.LocalEndpoint).Port;
+            using (new TcpClient("127.0.0.1", Port))
+            {
+                Comms = new TelnetComms("127.0.0.1", Port, 2000);
+                Assert.False(Comms.OpenPort());
+                Assert.Equal(new[] { "ERROR: Timed out while opening socket" }, Comms.LastErrors);
+                Assert.False(Comms.IsPortOpen);
+            }
+            Full.Stop();
         }
 
         [Fact]

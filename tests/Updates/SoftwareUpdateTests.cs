@@ -34,6 +34,8 @@ namespace Renmeza.Torridon.Tests
             using (WebSite Site = new WebSite(6301))
             {
                 Site.Write(VersionFile, Served ?? typeof(SearchForSoftwareUpdates).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion);
+                // a version file unchanged for longer than 100 days, as between releases
+                File.SetLastWriteTimeUtc(Path.Combine(Site.DataDirectory, VersionFile), DateTime.UtcNow.AddDays(-200));
                 if (ServerUp)
                     Site.Start();
                 Assert.Equal(new[] { Expected }, CheckForUpdates((Search, Messages) => true));
