@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
+using System.Threading;
 using Renmeza.Torridon.ModuleSelector;
 using Xunit;
 
@@ -39,6 +43,31 @@ namespace Renmeza.Torridon.Tests
                 if (ServerUp)
                     Site.Start();
                 Assert.Equal(new[] { Expected }, CheckForUpdates((Search, Messages) => true));
+            }
+        }
+
+        [Fact]
+        public void AnAnswerSlowerThanTheTimersSecondIsStillShown()
+        {
+            using (WebSite Site = new WebSite(6302))
+            {
+                TcpListener Slow = new TcpListener(IPAddress.Loopback, 6302);
+                Slow.Start();
+                new Thread(() =>
+                {
+                    using (TcpClient Client = Slow.AcceptTcpClient())
+                    {
+                        StreamReader Request = new StreamReader(Client.GetStream());
+                        while (!string.IsNullOrEmpty(Request.ReadLine()))
+                        {
+                        }
+                        Thread.Sleep(2500);
+                        byte[] Answer = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\n\r\n" + typeof(SearchForSoftwareUpdates).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion);
+                        Client.GetStream().Write(Answer, 0, Answer.Length);
+                    }
+                    Slow.Stop();
+                }) { IsBackground = true }.Start();
+                Assert.Equal(new[] { ": Torridon Terminal is up to date" }, CheckForUpdates((Search, Messages) => true));
             }
         }
 
