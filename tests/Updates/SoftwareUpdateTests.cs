@@ -15,6 +15,7 @@ namespace Renmeza.Torridon.Tests
     public class SoftwareUpdateTests
     {
         private const string VersionFile = "software_update/terminal/current_version.txt";
+        private static readonly string RunningVersion = typeof(SearchForSoftwareUpdates).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion;
 
         private static List<string> CheckForUpdates(Func<SearchForSoftwareUpdates, List<string>, bool> Answered)
         {
@@ -37,7 +38,7 @@ namespace Renmeza.Torridon.Tests
         {
             using (WebSite Site = new WebSite(6301))
             {
-                Site.Write(VersionFile, Served ?? typeof(SearchForSoftwareUpdates).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion);
+                Site.Write(VersionFile, Served ?? RunningVersion);
                 // a version file unchanged for longer than 100 days, as between releases
                 File.SetLastWriteTimeUtc(Path.Combine(Site.DataDirectory, VersionFile), DateTime.UtcNow.AddDays(-200));
                 if (ServerUp)
@@ -62,7 +63,7 @@ namespace Renmeza.Torridon.Tests
                         {
                         }
                         Thread.Sleep(2500);
-                        byte[] Answer = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\n\r\n" + typeof(SearchForSoftwareUpdates).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion);
+                        byte[] Answer = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\n\r\n" + RunningVersion);
                         Client.GetStream().Write(Answer, 0, Answer.Length);
                     }
                     Slow.Stop();
