@@ -248,8 +248,7 @@ namespace Renmeza.Torridon.ModuleSelector
 
             public static string SanatizeSNoLength( string SNoStr )
             {
-                string s = LimitStringLength( SNoStr, 18 );
-                return s;
+                return LimitStringLength( SNoStr, 18 );
             }
             /// <summary>
             /// Swaps all four device fields under one lock, so QueryAccessServer never copies a mix

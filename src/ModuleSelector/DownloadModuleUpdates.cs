@@ -17,7 +17,7 @@ namespace Renmeza.Torridon.ModuleSelector
             }
             else 
             {
-                FileName = ("Galterel Update Pack.zip");
+                FileName = "Galterel Update Pack.zip";
             }
             WebClient wc = new WebClient();
             wc.DownloadFile(URL, Path + "\\" + FileName);

@@ -174,7 +174,6 @@ namespace Renmeza.Torridon.ModuleSelector
                     ProgressForm.UpdateDownloadProgress(Progress);
                     DownloadComplete = false;
                     wc.DownloadFileAsync(new Uri(SetupURL), Path.Combine(DownloadPath, ExtraFile));
-                    String path = Path.Combine(DownloadPath, ExtraFile);
                     while (DownloadComplete == false)
                     {
                         ProgressForm.UpdateDownloadProgress(Progress);

@@ -556,8 +556,7 @@ namespace Renmeza.Torridon.ModuleSelector
                 //generically assign an unknown device that will be fixed up after manual scan
                 myNode.Cells[mPrimarySerialColumn].Value = "UNKNOWN";
                 myNode.Cells[mTypeColumn].Value = "Locked Device";
-                DataGridViewTextBoxCell NewCell = new DataGridViewTextBoxCell();
-                myNode.Cells[mConnectionColumn] = NewCell;
+                myNode.Cells[mConnectionColumn] = new DataGridViewTextBoxCell();
                 myNode.Cells[mConnectionColumn].Value = ConnectionType;
 
                 myNode.DefaultCellStyle.ForeColor = System.Drawing.Color.Gray;
@@ -648,7 +647,7 @@ namespace Renmeza.Torridon.ModuleSelector
 
             //name
             Node.Cells[mTypeColumn].Value = Device.IdentityInfo.Name;
-            if ((int)Device.DeviceMode == (int)Renmeza.Torridon.Devices.DeviceModes.BootLoad)
+            if (Device.DeviceMode == DeviceModes.BootLoad)
             {
                 Node.Cells[mTypeColumn].Value += " [BOOTLOAD MODE]";
             }

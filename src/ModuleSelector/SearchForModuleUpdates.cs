@@ -283,7 +283,7 @@ namespace Renmeza.Torridon.ModuleSelector
                         }
                     }
                 }
-                catch(NullReferenceException exNull)
+                catch(NullReferenceException)
                 {
                     return;
                 }

@@ -25,7 +25,7 @@ namespace Renmeza.Torridon.ModuleSelector
                 returnInfo.BuildVersion = new Version(UpdateSetup);
                 mLatestUpdate = returnInfo;
             }
-            catch(Exception e)
+            catch(Exception)
             {
             }
             return returnInfo;

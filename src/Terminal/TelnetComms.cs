@@ -209,9 +209,7 @@ namespace Renmeza.Torridon.Terminal
 
         private String ReadLine()
         {
-            String ReadStr = null;
-
-            ReadStr = ReadTo('\n');
+            String ReadStr = ReadTo('\n');
 
             if (ReadStr != null)
             {

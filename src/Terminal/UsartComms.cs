@@ -364,7 +364,6 @@ namespace Renmeza.Torridon.Terminal
             try
             {
                 mSerialPort.DiscardInBuffer();
-                int OrigTimeout = this.mSerialPort.ReadTimeout;
                 // The raised timeout is never restored here, so the port keeps mTimeout as its
                 // read timeout after this check.
                 this.mSerialPort.ReadTimeout = (int)mTimeout;
@@ -567,9 +566,8 @@ namespace Renmeza.Torridon.Terminal
 
             try
             {
-                // The saved timeout is never restored, so mTimeout stays as the read timeout after
+                // The raised timeout is never restored, so mTimeout stays as the read timeout after
                 // the switch.
-                int OrigTimeout = this.mSerialPort.ReadTimeout;
                 this.mSerialPort.ReadTimeout = (int)mTimeout;
 
                 mSerialPort.DiscardInBuffer();
