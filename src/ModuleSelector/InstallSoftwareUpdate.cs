@@ -80,19 +80,19 @@ namespace Renmeza.Torridon.ModuleSelector
             Dictionary<string, object> Parameters = (Dictionary<string, object>)Params;
             UpdateInstallerProgress ProgressForm =(UpdateInstallerProgress) Parameters["Form"];
             DownloadInfo Progress = (DownloadInfo)Parameters["Progress"];
-            SoftwareUpdateHandler mHandler = (SoftwareUpdateHandler)Parameters["Handler"];
+            SoftwareUpdateHandler Handler = (SoftwareUpdateHandler)Parameters["Handler"];
             bool DownloadComplete = (bool)Parameters["Flag"];
             Action<String> FailAction = (Action<String>)Parameters["Method"];
 
             //Determine if download should progress
             bool Validify = true;
-            if(mHandler.IsValidUpdate(mHandler.SoftwareUpdate) == false)
+            if(Handler.IsValidUpdate(Handler.SoftwareUpdate) == false)
             {
                 ProgressForm.Close();
                 FailAction("No Update detected");
                 return;
             }
-            if(mHandler.IsUpdate(mHandler.SoftwareUpdate) == false)
+            if(Handler.IsUpdate(Handler.SoftwareUpdate) == false)
             {
                 ProgressForm.Close();
                 FailAction("You are currently running the latest version of " + Application.ProductName);

@@ -206,24 +206,24 @@ namespace Renmeza.Torridon.ModuleSelector
             }
             // Can return several rows, because a favourite enclosure member is shown both as a
             // favourite and inside its enclosure.
-            List<TreeGridNode> mDeviceRows = RowsForDevice(Device);
+            List<TreeGridNode> DeviceRows = RowsForDevice(Device);
             //find the rows that describe this device. If there is no match, there is nothing to update
-            if (mDeviceRows.Count < 1)
+            if (DeviceRows.Count < 1)
             {
                 return;
             }
             else if (Device.AvailableConnectionTypes.Count < 1 && !mFavouriteDevices.ContainsKey(Device.IdentityInfo.PrimarySerialNumber))
             {
                 //this device was removed, as it is not favourite - so clean up the UI by purging this row:
-                for (int i = mDeviceRows.Count - 1; i >= 0; i--)
+                for (int i = DeviceRows.Count - 1; i >= 0; i--)
                 {
-                    mDeviceRows[i].Parent.Nodes.Remove(mDeviceRows[i]);
+                    DeviceRows[i].Parent.Nodes.Remove(DeviceRows[i]);
                 }
                 return;
             }
             else
             {
-                foreach (TreeGridNode DeviceRow in mDeviceRows)
+                foreach (TreeGridNode DeviceRow in DeviceRows)
                 {
                     if (mFavouriteDevices.ContainsKey(Device.IdentityInfo.PrimarySerialNumber) && Device.AvailableConnectionTypes.Count > 0)
                     {
@@ -344,17 +344,17 @@ namespace Renmeza.Torridon.ModuleSelector
         /// </summary>
         private List<TreeGridNode> RowsForDevice(AttachedDevice Device)
         {
-            List<TreeGridNode> mDeviceRows = new List<TreeGridNode>();
+            List<TreeGridNode> DeviceRows = new List<TreeGridNode>();
             //find all nodes, included duplicated favourited ones that describe this device
-            foreach (DataGridViewRow mRow in mGrid.Rows)
+            foreach (DataGridViewRow Row in mGrid.Rows)
             {
-                AttachedDevice mDevice = (AttachedDevice)mRow.Tag;
-                if (mDevice != null && mDevice.Equals(Device))
+                AttachedDevice RowDevice = (AttachedDevice)Row.Tag;
+                if (RowDevice != null && RowDevice.Equals(Device))
                 {
-                    mDeviceRows.Add((TreeGridNode)mRow);
+                    DeviceRows.Add((TreeGridNode)Row);
                 }
             }
-            return mDeviceRows;
+            return DeviceRows;
         }
 
         internal void SetColumnVisibility()
@@ -378,11 +378,11 @@ namespace Renmeza.Torridon.ModuleSelector
         /// </summary>
         internal bool RowForValidDevice(int RowIndex)
         {
-            AttachedDevice mDevice = (AttachedDevice)mGrid.Rows[RowIndex].Tag;
-            if (mDevice == null)
+            AttachedDevice Device = (AttachedDevice)mGrid.Rows[RowIndex].Tag;
+            if (Device == null)
                 return false;
 
-            if (mDevice.IsEnclosure)
+            if (Device.IsEnclosure)
                 return false;
             return true;
         }
