@@ -323,7 +323,7 @@ namespace Torridon_Terminal
             Dictionary<string, object> Arguments = new Dictionary<string, object>();
             Arguments.Add("Device", Device);
             Arguments.Add("Connection", Device.DeviceTarget.DeviceComms);
-            Arguments.Add("ParentConnection", Device.ParentDevice != null ? Device.ParentDevice.DeviceTarget.DeviceComms : Device.DeviceTarget.DeviceComms);
+            Arguments.Add("ParentConnection", Device.IsControllerSubDevice ? Device.ParentDevice.DeviceTarget.DeviceComms : Device.DeviceTarget.DeviceComms);
             mTryForReconnect.RunWorkerAsync(Arguments);
         }
 

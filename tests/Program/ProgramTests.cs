@@ -30,6 +30,7 @@ namespace Renmeza.Torridon.Tests.Program
             "[6210]\nSERIAL: 30001\nNAME: Array Controller\nPART: 3001-001\nPRODUCT: 3001\nFW: 31 2.0.0\nMODE: RUN\nCONTROLLER: YES\n" +
             "[6210/2.1]\nSERIAL: 20001\nNAME: Load Module\nPART: 2002-001\nPRODUCT: 2002\nFW: 12 1.0.0\nMODE: RUN\n";
         private readonly object mSavedAccessControl;
+        private readonly Thread mUi;
         public readonly StandIns Modules = new StandIns();
         public InternalController Controller;
 
@@ -40,21 +41,21 @@ namespace Renmeza.Torridon.Tests.Program
                 mSavedAccessControl = Values.GetValue("AccessControl");
                 Values.SetValue("AccessControl", 0);
             }
-            Settings.Default.LanAddresses = "127.0.0.1:6201\n127.0.0.1:6203\n127.0.0.1:6210";
+            Settings.Default.LanAddresses = "127.0.0.1:6201\n127.0.0.1:6203\n127.0.0.1:6204\n127.0.0.1:6210";
             Settings.Default.ConnectionPreferences = "Telnet";
             Settings.Default.Favourites = "99999";
             Settings.Default.UpdateFrequency = UpdateCheckerFrequency.Never;
             using (ManualResetEventSlim Ready = new ManualResetEventSlim())
             {
-                Thread Ui = new Thread(() =>
+                mUi = new Thread(() =>
                 {
                     Controller = new InternalController(new string[0]);
                     Ready.Set();
                     Application.Run();
                 });
-                Ui.IsBackground = true;
-                Ui.SetApartmentState(ApartmentState.STA);
-                Ui.Start();
+                mUi.IsBackground = true;
+                mUi.SetApartmentState(ApartmentState.STA);
+                mUi.Start();
                 Ready.Wait(20000);
             }
             if (Controller == null)
@@ -69,9 +70,21 @@ namespace Renmeza.Torridon.Tests.Program
             WaitForModules();
         }
 
+        /// <summary>
+        /// Runs Work on the UI thread; fails at once, rather than waiting for good, when an
+        /// exception the program does not catch has ended that thread
+        /// </summary>
         public T OnUi<T>(Func<T> Work)
         {
-            return (T)Controller.Invoke(Work);
+            if (!Controller.InvokeRequired)
+                return Work();
+            IAsyncResult Running = Controller.BeginInvoke(Work);
+            while (!Running.AsyncWaitHandle.WaitOne(100))
+            {
+                if (!mUi.IsAlive)
+                    throw new InvalidOperationException("The program's UI thread has ended");
+            }
+            return (T)Controller.EndInvoke(Running);
         }
 
         public static void WaitFor(Func<bool> Condition, int Milliseconds)
@@ -287,24 +300,37 @@ namespace Renmeza.Torridon.Tests.Program
             Started.Invoke(new Action(() => Started.OpenScreens[0].CloseDevice()));
         }
 
-        [Fact]
-        public void ALostSerialLinkIsReportedAndReconnectedOnceTheLineIsBack()
+        /// <summary>
+        /// The serial line /dev/ttyUSB91 to the fixture's 10001, or the stand-in of 10014, member 1 of the enclosure 50011 on port 6204
+        /// </summary>
+        private static StandIns StartLink(EnumeratedDeviceTarget.CommsType Comms)
         {
-            StandIns Line = new StandIns();
-            Line.StartSerialLine("/dev/ttyUSB91", 6201);
-            LocateDevices Locator = StandIns.Scan(new List<string>(), EnumeratedDeviceTarget.CommsType.Usb);
-            AttachedDevice Device = Locator.FoundDevices.Single(Found => Found.IdentityInfo.PrimarySerialNumber == "10001");
+            StandIns Link = new StandIns();
+            if (Comms == EnumeratedDeviceTarget.CommsType.Usb)
+                Link.StartSerialLine("/dev/ttyUSB91", 6201);
+            else
+                Link.StartModules("[6204]\nSERIAL: 10014\nNAME: Power Module\nMODE: RUN\nENCLOSURE: 50011 1\n", 6204);
+            return Link;
+        }
+
+        [Theory]
+        [InlineData(EnumeratedDeviceTarget.CommsType.Usb, "10001")]
+        [InlineData(EnumeratedDeviceTarget.CommsType.Telnet, "10014")]
+        public void ALostLinkIsReportedAndReconnectedOnceItIsBack(EnumeratedDeviceTarget.CommsType Comms, string Serial)
+        {
+            StandIns Line = StartLink(Comms);
+            LocateDevices Locator = StandIns.Scan(new List<string>() { "127.0.0.1:6204" }, Comms);
+            AttachedDevice Device = Locator.FoundDevices.Single(Found => Found.IdentityInfo.PrimarySerialNumber == Serial);
             mRun.OnUi(() =>
             {
-                mRun.Controller.PhysicalDeviceSelected(Device, EnumeratedDeviceTarget.CommsType.Usb);
+                mRun.Controller.PhysicalDeviceSelected(Device, Comms);
                 return true;
             });
             TerminalScreen Terminal = mRun.Controller.OpenScreens.Single();
             Line.Dispose();
 
-            using (StandIns Back = new StandIns())
+            using (StandIns Back = StartLink(Comms))
             {
-                Back.StartSerialLine("/dev/ttyUSB91", 6201);
                 mRun.OnUi(() =>
                 {
                     Terminal.SendCommand("hello?");
